@@ -1,0 +1,18 @@
+using System;
+namespace IndoorPositioningSystem
+{
+    /// <summary>
+    /// Carries the question text and the callback that receives the yes or no answer.
+    /// </summary>
+    public struct YesNoQueryMessageParam
+    {
+        public Action<bool> OnYeNoQuery;
+        public string Question;
+
+        public YesNoQueryMessageParam(string question, Action<bool> onYesNoQuery)
+        {
+            Question = question;
+            OnYeNoQuery = onYesNoQuery;
+        }
+    }
+}
