@@ -6,20 +6,10 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Racelogic.DataSource;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace IndoorPositioningSystem
 {
-    public enum BeaconStatus
-    {
-        Absent,
-        Stored,
-        Configured,
-        Error,
-        NotSet
-    }
-
     [DataContract]
     public class Beacon : BaseClass, IVipsUnit
     {
@@ -180,11 +170,11 @@ namespace IndoorPositioningSystem
                 IsSelectedForBluetoothUpload = false;
             }
 
-            // Any status other than Configured is rewritten: no device gives Absent, otherwise
-            // Stored.
+            // Any status other than Configured is rewritten: no device gives NotSet, otherwise
+            // NotSetInRange.
             if (((Status != BeaconStatus.Configured) || (Status == BeaconStatus.Error)))
             {
-                Status = (BluetoothInformation == null) ? BeaconStatus.Absent : BeaconStatus.Stored;
+                Status = (BluetoothInformation == null) ? BeaconStatus.NotSet : BeaconStatus.NotSetInRange;
             }
         }
 

@@ -8,42 +8,6 @@ using Racelogic.Utilities;
 
 namespace IndoorPositioningSystem
 {
-    public enum BitRateKBitsSec : byte
-    {
-        Lego = 0,
-        OneThousand = 1,
-        FiveHundred = 2
-    }
-
-    public enum CanDataFormat : byte
-    {
-        VipsRange = 0x00,
-        Range = 0x01,
-        RangeIdentifiersAndStatus = 0x02,
-        Disable = 0x81
-    }
-
-    public enum CanTermination : byte
-    {
-        Enable,
-        Disable
-    }
-
-    public enum VariantType : byte
-    {
-        Vpbx,
-        Vprs
-    }
-
-    public enum CanErrorStatus
-    {
-        AllOk,
-        NoBeaconFound,
-        CanConfigError,
-        CanRecError,
-        CanInitError
-    }
-
     [DataContract]
     public class CanSettings : BasePropertyChanged, IHasChanged
     {
@@ -56,13 +20,13 @@ namespace IndoorPositioningSystem
         private uint identifier = 0x6F1;
 
         /// <summary>
-        /// Vpbx defaults to VipsRange and offers VipsRange or Disable. Vprs defaults to
+        /// Vips defaults to VipsRange and offers VipsRange or NoTransmission. Vprs defaults to
         /// RangeIdentifiersAndStatus and offers VipsRange, Range or RangeIdentifiersAndStatus.
         /// </summary>
         public CanSettings(VariantType variant)
         {
             Variant = variant;
-            format = (variant == VariantType.Vpbx) ? CanDataFormat.VipsRange : CanDataFormat.RangeIdentifiersAndStatus;
+            format = (variant == VariantType.Vips) ? CanDataFormat.VipsRange : CanDataFormat.RangeIdentifiersAndStatus;
 
 
             var list = new List<CanDataFormat>(3)
@@ -77,7 +41,7 @@ namespace IndoorPositioningSystem
             }
             else
             {
-                list.Add(CanDataFormat.Disable);
+                list.Add(CanDataFormat.NoTransmission);
             }
             AvailableDataFormats = new ReadOnlyCollection<CanDataFormat>(list);
         }
@@ -120,7 +84,7 @@ namespace IndoorPositioningSystem
         /// <summary>
         /// 7 bytes: the identifier least significant byte first, carrying the extended flag in bit
         /// 31, then bit rate, format and termination. For example, 0x6F1 extended gives F1 06 00
-        /// 80. The format keeps only its low 7 bits, so Disable (0x81) goes out as 0x01.
+        /// 80. The format keeps only its low 7 bits, so VipsRange (0x81) goes out as 0x01.
         /// </summary>
         public byte[] AsByteArray =>
             new byte[]
@@ -174,8 +138,8 @@ namespace IndoorPositioningSystem
                 ++index;
                 // An unknown format byte falls back to 2, which is RangeIdentifiersAndStatus.
                 Format = (CanDataFormat)(Enum.IsDefined(typeof(CanDataFormat), data[index]) ? data[index] : 2);
-                // Range is not in the Vpbx list of formats, so it is mapped to VipsRange.
-                if ((Variant == VariantType.Vpbx) && (Format == CanDataFormat.Range))
+                // Range is not in the Vips list of formats, so it is mapped to VipsRange.
+                if ((Variant == VariantType.Vips) && (Format == CanDataFormat.Range))
                 {
                     Format = CanDataFormat.VipsRange;
                 }

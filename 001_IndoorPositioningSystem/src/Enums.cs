@@ -80,10 +80,10 @@ namespace IndoorPositioningSystem
 
     public enum CanTermination : byte
     {
-        [LocalizableDescription("CanTermination_Disable", typeof(Resources))]
-        Disable = 0,
         [LocalizableDescription("CanTermination_Enable", typeof(Resources))]
-        Enable = 1,
+        Enable = 0,
+        [LocalizableDescription("CanTermination_Disable", typeof(Resources))]
+        Disable = 1,
     }
 
     public enum ConfigurationType : byte
@@ -98,7 +98,9 @@ namespace IndoorPositioningSystem
         ExternalSync = 2,
 
         [LocalizableDescription("Configuration_ExternalTimeSource", typeof(Resources))]
-        ExternalTimeSource = 3
+        ExternalTimeSource = 3,
+
+        VPRS = 4
     }
 
     /// <summary>
@@ -180,6 +182,16 @@ namespace IndoorPositioningSystem
         EnableStudioLedMode = 256
     }
 
+    /// <summary>
+    /// The two elevation correction bits of OptionFlags.
+    /// </summary>
+    [System.Flags]
+    public enum CorrectionFlags : uint
+    {
+        BeaconElevations = 2,
+        RoverElevations = 4
+    }
+
     public enum SerialErrorStatus : byte
     {
         [LocalizableDescription("CanSerialStatus_NoError", typeof(Resources))]
@@ -201,7 +213,9 @@ namespace IndoorPositioningSystem
         HighAccuracy = 0x01,
 
         [LocalizableDescription("ModeType_Auto", typeof(Resources))]
-        Auto = 0x02
+        Auto = 0x02,
+
+        StaticMultipath = 0x03
     }
 
     public enum CanErrorStatus : byte
@@ -308,7 +322,8 @@ namespace IndoorPositioningSystem
     public enum MainViewType
     {
         Files,
-        Navigation
+        Navigation,
+        Configuration
     }
 
     public enum UploadConnectionType

@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json;
-using Melmevo.Utilities;
+using Racelogic.Utilities;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -834,11 +834,11 @@ namespace IndoorPositioningSystem {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Melmevo Binary.
+        ///   Looks up a localized string similar to Racelogic Binary.
         /// </summary>
-        public static string MelmevoBinary {
+        public static string RacelogicBinary {
             get {
-                return ResourceManager.GetString("MelmevoBinary", resourceCulture);
+                return ResourceManager.GetString("RacelogicBinary", resourceCulture);
             }
         }
         
@@ -951,11 +951,11 @@ namespace IndoorPositioningSystem {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Melmevo Binary.
+        ///   Looks up a localized string similar to Racelogic Binary.
         /// </summary>
-        public static string SerialDataFormat_MelmevoBinary {
+        public static string SerialDataFormat_RacelogicBinary {
             get {
-                return ResourceManager.GetString("SerialDataFormat_MelmevoBinary", resourceCulture);
+                return ResourceManager.GetString("SerialDataFormat_RacelogicBinary", resourceCulture);
             }
         }
         

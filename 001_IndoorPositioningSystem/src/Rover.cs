@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using Melmevo.Geodetics;
+using Racelogic.Geodetics;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using System;
@@ -105,8 +105,8 @@ namespace IndoorPositioningSystem
       // its Bluetooth link changes.
       if ((Status != BeaconStatus.Configured || Status == BeaconStatus.Error))
       {
-        // Losing the Bluetooth link resets status to NotSet; gaining one marks it Uploading.
-        Status = BluetoothInformation == null ? BeaconStatus.NotSet : BeaconStatus.Uploading;
+        // Losing the Bluetooth link resets status to NotSet; gaining one marks it NotSetInRange.
+        Status = BluetoothInformation == null ? BeaconStatus.NotSet : BeaconStatus.NotSetInRange;
       }
     }
     internal void SetRovers(ObservableCollection<Rover> rovers) => Rovers = rovers;

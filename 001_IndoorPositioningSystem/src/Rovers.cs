@@ -1,9 +1,8 @@
 using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json;
-using Melmevo.Core;
-using Melmevo.Geodetics;
-using Melmevo.Helper;
-using Melmevo.Utilities;
+using Racelogic.Core;
+using Racelogic.Geodetics;
+using Racelogic.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

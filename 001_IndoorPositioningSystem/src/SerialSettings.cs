@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.Serialization;
-using Melmevo.Utilities;
+using Racelogic.Utilities;
 
 namespace IndoorPositioningSystem
 {

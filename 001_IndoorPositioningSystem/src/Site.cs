@@ -11,9 +11,8 @@ using System.Threading.Tasks;
 using System.Collections.Specialized;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json;
-using Melmevo.Core;
+using Racelogic.Core;
 using GalaSoft.MvvmLight.Messaging;
-using Melmevo.Collections;
 using IndoorPositioningSystem.Helper;
 
 namespace IndoorPositioningSystem
@@ -153,8 +152,8 @@ namespace IndoorPositioningSystem
                 // for the Kalman-enabled standalone mode.
                 this.IsKalmanFilterEnabled = value == OutputModeType.VipsStandaloneKalmanFilterEnabled;
                 // Only Vb3iLegacy maps to Vb3iIntegration. Every other stored mode maps to
-                // MelmevoBinary.
-                this.SerialOutputMode = value == OutputModeType.Vb3iLegacy ? SerialOutputModeType.Vb3iIntegration : SerialOutputModeType.MelmevoBinary;
+                // RacelogicBinary.
+                this.SerialOutputMode = value == OutputModeType.Vb3iLegacy ? SerialOutputModeType.Vb3iIntegration : SerialOutputModeType.RacelogicBinary;
             }
         }
 
@@ -574,7 +573,7 @@ namespace IndoorPositioningSystem
                 if (!this.AvailableOutputModes.Contains(this.SerialOutputMode))
                 {
                     // Vb3iConnected only offers Vb3iIntegration. Standalone falls back to
-                    // MelmevoBinary, and setting SerialOutputMode may in turn reset the output
+                    // RacelogicBinary, and setting SerialOutputMode may in turn reset the output
                     // rate.
                     this.SerialOutputMode = this.AvailableOutputModes[0];
                 }
@@ -650,7 +649,7 @@ namespace IndoorPositioningSystem
             get =>
                 this.Configuration == ConfigurationType.Vb3iConnected ?
                 new ReadOnlyCollection<SerialOutputModeType>(new List<SerialOutputModeType>() { SerialOutputModeType.Vb3iIntegration }) :
-                new ReadOnlyCollection<SerialOutputModeType>(new List<SerialOutputModeType>() { SerialOutputModeType.MelmevoBinary, SerialOutputModeType.MelmevoAscii });
+                new ReadOnlyCollection<SerialOutputModeType>(new List<SerialOutputModeType>() { SerialOutputModeType.RacelogicBinary, SerialOutputModeType.NmeaGga });
         }
 
         /// <summary>
@@ -744,7 +743,7 @@ namespace IndoorPositioningSystem
             }
 
             // The calculated value is cut to its low 16 bits.
-            return (ushort)Melmevo.Core.Checksum.Calculate(bytes, (uint)bytes.Length, 0x1021u);
+            return (ushort)Racelogic.Core.Checksum.Calculate(bytes, (uint)bytes.Length, 0x1021u);
         }
 
         /// <summary>
@@ -761,15 +760,15 @@ namespace IndoorPositioningSystem
             {
                 // 100 Hz is always first, which makes it the fallback the SerialOutputMode setter
                 // uses.
-                var result = new List<OutputRate>() { OutputRate.Hz_100 };
+                var result = new List<OutputRate>() { OutputRate.OneHundredHz };
 
                 if (this.SerialOutputMode != SerialOutputModeType.Vb3iIntegration)
                 {
-                    result.Add(OutputRate.Hz_50);
-                    result.Add(OutputRate.Hz_20);
-                    result.Add(OutputRate.Hz_10);
-                    result.Add(OutputRate.Hz_5);                    
-                    result.Add(OutputRate.Hz_1);
+                    result.Add(OutputRate.FiftyHz);
+                    result.Add(OutputRate.TwentyHz);
+                    result.Add(OutputRate.TenHz);
+                    result.Add(OutputRate.FiveHz);                    
+                    result.Add(OutputRate.OneHz);
                 }
 
                 return new ReadOnlyCollection<OutputRate>(result);
@@ -1471,7 +1470,7 @@ namespace IndoorPositioningSystem
         static Site()
         {
             // Runs once per process, before the first Site is created.
-            Melmevo.Permissions.PermissionsFile.LoadCustomerFile(out int[] supportedFunctions, true);
+            Racelogic.Permissions.PermissionsFile.LoadCustomerFile(out int[] supportedFunctions, true);
 
             SupportedFunctions = supportedFunctions;
         }
@@ -1895,7 +1894,7 @@ namespace IndoorPositioningSystem
             new StringBuilder()
             .AppendLine(fileName)                    
             .Append(string.IsNullOrWhiteSpace(summary) ? Resources.Success : Resources.Fail)
-            .Append(connectedUnitType == ConnectedUnitType.None ? "" : $" : {Melmevo.Core.Extensions.LocalisedString(connectedUnitType, false)} {unitIdentifier}")
+            .Append(connectedUnitType == ConnectedUnitType.None ? "" : $" : {Racelogic.Core.Extensions.LocalisedString(connectedUnitType, false)} {unitIdentifier}")
             .AppendLine(!(firmwareVersion == null) && firmwareVersion.CompareTo(new Version()) != 0 ? $", v{firmwareVersion}" : "")
             .AppendLine(string.IsNullOrWhiteSpace(summary) ? "" : summary).ToString();
     }

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Messaging;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 using IndoorPositioningSystem.Bluetooth;
-using IndoorPositioningSystem.Comms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -167,6 +167,7 @@ namespace IndoorPositioningSystem
     ResponseError,
     Nak,
     CrcError,
-    CommandNotSupportedByUnit
+    CommandNotSupportedByUnit,
+    FailedOther
   };
 }

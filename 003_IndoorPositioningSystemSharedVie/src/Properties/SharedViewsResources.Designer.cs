@@ -177,6 +177,15 @@ namespace IndoorPositioningSystem.SharedViews.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Data format.
+        /// </summary>
+        public static string DataFormat {
+            get {
+                return ResourceManager.GetString("DataFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Delay (m).
         /// </summary>
         public static string DelayMetres {

@@ -42,6 +42,10 @@ namespace VPRS.ViewModels
 
         public ConfigurationSettings()
         {
+            systemSettings = new SystemSettings(Variant, SupportedFunctions.Contains(55));
+            radioSettings = new RadioSettings(SupportedFunctions.Contains(53));
+            can = new CanSettings(Variant);
+            serial = new SerialSettings(Variant);
             ClearHasChanged();
 
             AddBeacon = new Racelogic.Core.Win.RacelogicCommand(
@@ -282,7 +286,7 @@ namespace VPRS.ViewModels
         {
             get;
             set;
-        } = VariantType.Slimline;
+        } = VariantType.Vprs;
 
         #endregion
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight.Messaging;
+using IndoorPositioningSystem;
 using IndoorPositioningSystem.Files;
 using Racelogic.Core.Win;
 
@@ -23,7 +24,7 @@ namespace VPRS.ViewModels
             : base(settings)
         {
             CreateNew = new RacelogicCommand(ExecuteCreateNew, CanCreateNew);
-            // This command reuses ExecuteSave, so it sends SaveMessageParam(false), but its
+            // This command reuses ExecuteSave, so it sends SaveSiteMessageParam(false), but its
             // enabled state uses the save-as check (CanSaveSettings(true)).
             SaveSiteAlt = new RacelogicCommand(ExecuteSave, CanSaveAlt);
         }
@@ -114,7 +115,7 @@ namespace VPRS.ViewModels
         /// <param name="param">The file name to save the file to</param>
         protected override void ExecuteSave(object param)
         {
-            Messenger.Default.Send<SaveMessageParam>(new SaveMessageParam(false));
+            Messenger.Default.Send<SaveSiteMessageParam>(new SaveSiteMessageParam(false, null));
         }
 
         /// <summary>
@@ -123,7 +124,7 @@ namespace VPRS.ViewModels
         /// <param name="param">The file name to save the file to</param>
         protected override void ExecuteSaveAs(object param)
         {
-            Messenger.Default.Send<SaveMessageParam>(new SaveMessageParam(true));
+            Messenger.Default.Send<SaveSiteMessageParam>(new SaveSiteMessageParam(true, null));
         }
 
         /// <summary>
@@ -169,14 +170,14 @@ namespace VPRS.ViewModels
         #endregion Methods
 
         /// <summary>
-        /// Save and save as both ask the configuration owner through a CanSaveMessageParam and read
+        /// Save and save as both ask the configuration owner through a CanSaveSiteMessageParam and read
         /// the answer from its callback. The result stays false unless a recipient handles the
         /// message synchronously, so with no listener saving is disabled.
         /// </summary>
         private bool CanSaveSettings(bool isSaveAs)
         {
             bool result = false;
-            Messenger.Default.Send<CanSaveMessageParam>(new CanSaveMessageParam(isSaveAs, (x) => { result = x; }));
+            Messenger.Default.Send<CanSaveSiteMessageParam>(new CanSaveSiteMessageParam(isSaveAs, (x) => { result = x; }));
             return result;
         }
 

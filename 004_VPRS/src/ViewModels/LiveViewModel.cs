@@ -7,7 +7,6 @@ using ActiproSoftware.Windows;
 using Racelogic.Core;
 using Racelogic.Utilities;
 
-using IndoorPositioningSystem.Comms;
 
 namespace VPRS.ViewModels
 {

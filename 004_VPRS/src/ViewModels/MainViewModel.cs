@@ -55,8 +55,8 @@ namespace VPRS.ViewModels
 
             
                 GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<ConfigurationSettings>(this, ConfigurationUpdated);
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<CanSaveMessageParam>(this, CanSave);
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<SaveMessageParam>(this, Save);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<CanSaveSiteMessageParam>(this, CanSave);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<SaveSiteMessageParam>(this, Save);
             
 
             this.LiveData = new LiveViewModel();
@@ -145,7 +145,7 @@ namespace VPRS.ViewModels
                         System.Threading.Tasks.Task.Factory.StartNew(() =>
                         {
                             this.IsBusy = true;
-                            var connectedUnit = ConnectedUnitType.Undetermined;
+                            var connectedUnit = ConnectedUnitType.None;
                             bool parseLiveData = false;
                             System.Version fwVersion = null;
                             if (this.OpenComPort())
@@ -164,7 +164,7 @@ namespace VPRS.ViewModels
                                 // If no unit answers, the port is closed again. CloseComPort sets
                                 // PortName to "", and that takes the else branch below, resetting
                                 // ConnectedUnit.
-                                if (connectedUnit == ConnectedUnitType.Undetermined)
+                                if (connectedUnit == ConnectedUnitType.None)
                                 {
                                     this.DisconnectComPort.Execute(value);                                   
                                 }
@@ -177,7 +177,7 @@ namespace VPRS.ViewModels
                     }
                     else
                     {
-                        this.Configuration.ConnectedUnit = ConnectedUnitType.Undetermined;
+                        this.Configuration.ConnectedUnit = ConnectedUnitType.None;
                     }
                 }
             }
@@ -262,9 +262,9 @@ namespace VPRS.ViewModels
         /// Saving is allowed when settings exist and have changed, have no file name yet, or a Save
         /// As was requested.
         /// </summary>
-        private void CanSave(CanSaveMessageParam param)
+        private void CanSave(CanSaveSiteMessageParam param)
         {
-            param.OnCanSave?.Invoke((this.configuration != null) && (this.configuration.HasChanged || string.IsNullOrWhiteSpace(this.configuration.FileName) || param.IsSaveAs));
+            param.OnCanSaveSite?.Invoke((this.configuration != null) && (this.configuration.HasChanged || string.IsNullOrWhiteSpace(this.configuration.FileName) || param.IsSaveAs));
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace VPRS.ViewModels
 
         /// <summary>
         /// Clearing PortName here goes through its setter, which marks the connected unit as
-        /// Undetermined.
+        /// None.
         /// </summary>
         private void CloseComPort()
         {
@@ -335,7 +335,7 @@ namespace VPRS.ViewModels
                 var settingsRead = false;
 
                 var connectedUnit = GetConnectedUnitType(out var cuFirmware);
-                if (connectedUnit != ConnectedUnitType.Undetermined)
+                if (connectedUnit != ConnectedUnitType.None)
                 {
                     Thread.Sleep(250);
                     parseLiveData = (connectedUnit == ConnectedUnitType.Rover);
@@ -350,7 +350,7 @@ namespace VPRS.ViewModels
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (connectedUnit == ConnectedUnitType.Undetermined)
+                    if (connectedUnit == ConnectedUnitType.None)
                     {
                         this.DisconnectComPort.Execute(param);
                     }
@@ -424,7 +424,7 @@ namespace VPRS.ViewModels
         {
             var message = new StringBuilder();
             var canSave = false;
-            this.CanSave(new CanSaveMessageParam(false, (x) => { canSave = x; }));
+            this.CanSave(new CanSaveSiteMessageParam(false, (x) => { canSave = x; }));
             if (canSave)
             {
                 message.AppendLine(Resources.SettingsHaveChanged + Environment.NewLine + Resources.PleaseSaveBeforeUploading);
@@ -452,7 +452,7 @@ namespace VPRS.ViewModels
                     // is switched back on at the end only for a rover whose upload succeeded.
                     ComPort.ParseLiveData = false;
                     var connectedUnit = this.GetConnectedUnitType(out var cuFirmware);
-                    if (connectedUnit != ConnectedUnitType.Undetermined)
+                    if (connectedUnit != ConnectedUnitType.None)
                     {
                         // A 250 ms pause separates unit detection from the first upload command.
                         // The download path uses the same pause.
@@ -489,12 +489,12 @@ namespace VPRS.ViewModels
 
 
         /// <summary>
-        /// Returns Undetermined when the port is closed or the unit does not answer. The firmware
+        /// Returns None when the port is closed or the unit does not answer. The firmware
         /// version is null in that case.
         /// </summary>
         private ConnectedUnitType GetConnectedUnitType(out Version connectedUnitFirmwareVersion)
         {
-            var connectedUnit = ConnectedUnitType.Undetermined;
+            var connectedUnit = ConnectedUnitType.None;
             connectedUnitFirmwareVersion = null;
             Status = Resources.DetectingUnit;
             if (this.ComPort.PortIsOpen)
@@ -694,7 +694,7 @@ namespace VPRS.ViewModels
         /// The file dialog is used when there is no file name, when Save As was asked for, or when
         /// the saved file's folder no longer exists. Otherwise the file is overwritten in place.
         /// </summary>
-        private void Save(SaveMessageParam param)
+        private void Save(SaveSiteMessageParam param)
         {
             if (this.Configuration != null)
             {
@@ -761,7 +761,7 @@ namespace VPRS.ViewModels
 
             // The site is built here only for upload and is never stored. The radio settings are
             // taken from the current configuration.
-            var site = new Site(VariantType.VPRS)
+            var site = new Site(VariantType.Vprs)
             {
                 Identifier = 0,
                 Configuration = ConfigurationType.VPRS,

@@ -57,8 +57,13 @@ namespace VPRS.ViewModels
             }
         }
 
+        /// <summary>
+        /// Stops the serial port's parser thread, which would otherwise keep the process running.
+        /// </summary>
         public static void Cleanup()
-        { }
+        {
+            ServiceLocator.Current.GetInstance<MainViewModel>().ComPort.ClosePortAndCleanup();
+        }
     }
 
     /// <summary>

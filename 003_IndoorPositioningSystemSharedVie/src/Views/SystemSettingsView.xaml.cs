@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace IndoorPositioningSystem.SharedViews.Views
+{
+    public partial class SystemSettingsView : UserControl
+    {
+        public SystemSettingsView() => InitializeComponent();
+    }
+}
