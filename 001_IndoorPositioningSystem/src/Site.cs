@@ -916,6 +916,8 @@ namespace IndoorPositioningSystem
         {
             this.SystemConfiguration.ClearHasChanged();
             this.Radio.ClearHasChanged();
+            this.Can.ClearHasChanged();
+            this.Serial.ClearHasChanged();
             this.HasChanged = false;
         }
 
