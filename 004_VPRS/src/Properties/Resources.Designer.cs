@@ -274,7 +274,7 @@ namespace VPRS.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to VPRS configuration (*.vprs)|*.vprs|All files (*.*)|*.*.
+        ///   Looks up a localized string similar to Configuration files (*.json)|*.json|All files (*.*)|*.*.
         /// </summary>
         internal static string FileFilter {
             get {
