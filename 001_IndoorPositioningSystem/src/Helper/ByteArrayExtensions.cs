@@ -19,7 +19,7 @@ namespace IndoorPositioningSystem.Helper
         /// Appends the row cut, or padded with 0, to exactly length bytes.
         /// </summary>
         internal static byte[] AppendFixedLengthByteArray(this byte[] @this, byte[] row, byte length) =>
-            @this.Append(row.Take(length).Concat(Enumerable.Repeat((byte)0, length - System.Math.Min(row.Length, length))).ToArray());
+            @this.Append(row.Concat(Enumerable.Repeat((byte)0, length)).Take(length).ToArray());
 
         /// <summary>
         /// Adds the byte while the bytes so far can start a reply frame: 'A' or 'N', a space, the
@@ -28,27 +28,28 @@ namespace IndoorPositioningSystem.Helper
         /// </summary>
         internal static List<byte> AppendIfValidElseClear(this List<byte> @this, byte data)
         {
-            @this.Add(data);
-            if (!CanStartReply(@this))
+            if (!FitsReplyStart(@this.Count, data))
             {
                 @this.Clear();
-                if (CanStartReply(new List<byte> { data }))
-                {
-                    @this.Add(data);
-                }
+            }
+            if (FitsReplyStart(@this.Count, data))
+            {
+                @this.Add(data);
             }
             return @this;
         }
 
-        private static bool CanStartReply(List<byte> bytes)
+        /// <summary>
+        /// Whether the byte can stand at this index of a reply frame.
+        /// </summary>
+        private static bool FitsReplyStart(int index, byte data)
         {
-            var index = bytes.Count - 1;
             switch (index)
             {
-                case 0: return bytes[0] == 'A' || bytes[0] == 'N';
+                case 0: return data == 'A' || data == 'N';
                 case 1:
-                case 3: return bytes[index] == ' ';
-                case 2: return bytes[2] >= 'A' && bytes[2] <= 'Z';
+                case 3: return data == ' ';
+                case 2: return data >= 'A' && data <= 'Z';
                 default: return true;
             }
         }
