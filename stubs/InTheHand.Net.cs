@@ -56,6 +56,12 @@ namespace InTheHand.Net
                 .Select(fields => (fields[0].Trim(), new BluetoothAddress(fields[1].Trim()), fields[2].Trim(), fields[3].Trim()))
                 .ToList();
 
+        /// <summary>
+        /// The unit in range at this address; its Address is null when there is none.
+        /// </summary>
+        internal static (string Name, BluetoothAddress Address, string Pin, string Port) Find(BluetoothAddress address) =>
+            Units().FirstOrDefault(u => u.Address.Equals(address));
+
         internal static bool IsPaired(BluetoothAddress address)
         {
             lock (paired)
@@ -88,7 +94,7 @@ namespace InTheHand.Net.Bluetooth
         /// </summary>
         public static bool PairRequest(BluetoothAddress device, string pin)
         {
-            var unit = StandInRadio.Units().FirstOrDefault(u => u.Address.Equals(device));
+            var unit = StandInRadio.Find(device);
             if (unit.Address == null || unit.Pin != pin)
             {
                 return false;
@@ -146,7 +152,7 @@ namespace InTheHand.Net.Ports
         /// </summary>
         public static BluetoothSerialPort CreateClient(BluetoothEndPoint endPoint)
         {
-            var unit = StandInRadio.Units().FirstOrDefault(u => u.Address.Equals(endPoint.Address));
+            var unit = StandInRadio.Find(endPoint.Address);
             if (unit.Address == null || !StandInRadio.IsPaired(endPoint.Address))
             {
                 throw new InvalidOperationException($"{endPoint.Address} is not a paired device in range.");

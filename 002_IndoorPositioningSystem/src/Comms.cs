@@ -287,9 +287,9 @@ namespace IndoorPositioningSystem
         private TxDataResult SendRows(Command command, byte numberOfRows, byte[] rows, int timeoutMilliseconds)
         {
             var result = TxDataResult.Success;
+            var rowLength = numberOfRows == 0 ? 0 : (rows?.Length ?? 0) / numberOfRows;
             for (var row = 0; row < numberOfRows && rows != null && result == TxDataResult.Success; row++)
             {
-                var rowLength = rows.Length / numberOfRows;
                 result = Set(command, rows.Skip(row * rowLength).Take(rowLength).ToArray(), timeoutMilliseconds);
             }
             return result;
