@@ -25,7 +25,7 @@ namespace Tests
             var vips = new Site(VariantType.Vips);
             Assert.Equal(new[] { CanDataFormat.VipsRange, CanDataFormat.NoTransmission }, vips.Can.AvailableDataFormats.ToArray());
             Assert.Equal(new[] { SerialDataFormat.Nmea, SerialDataFormat.Racelogic }, vips.Serial.AvailableDataFormats.ToArray());
-            Assert.Equal(SerialDataFormat.RangeIdentifiersAndStatus, vips.Serial.Format);
+            Assert.Equal(SerialDataFormat.Nmea, vips.Serial.Format);
             Assert.Single(vips.SystemConfiguration.Rovers);
             Assert.Empty(vips.SystemConfiguration.Beacons);
             Assert.False(vips.HasChanged);
@@ -34,6 +34,8 @@ namespace Tests
             Assert.Equal(new[] { CanDataFormat.VipsRange, CanDataFormat.Range, CanDataFormat.RangeIdentifiersAndStatus }, vprs.Can.AvailableDataFormats.ToArray());
             Assert.Equal(CanDataFormat.RangeIdentifiersAndStatus, vprs.Can.Format);
             Assert.DoesNotContain(vprs.Serial.AvailableDataFormats, f => ((byte)f & 0x80) != 0);
+            Assert.Equal(SerialDataFormat.RangeIdentifiersAndStatus, vprs.Serial.Format);
+            Assert.Equal(new byte[] { 3, 2 }, vprs.Serial.AsByteArray);
 
             var vprsSystem = new SystemSettings(VariantType.Vprs);
             Assert.Single(vprsSystem.Rovers);
@@ -248,6 +250,21 @@ namespace Tests
             edited.Serial.Baud = SerialBaudRate.OneNineTwoZeroZero;
             Site.SaveConfigurationFile(path, edited);
             Assert.False(edited.HasChanged);
+
+            // All 240 beacons load, and rovers keep their beacons when an earlier one is removed.
+            var full = new Site(VariantType.Vips);
+            for (var i = 0; i <= Site.MaximumNumberOfBeaconsAllowed; i++)
+            {
+                AddBeacon(full.SystemConfiguration, i, 0, (uint)i + 1);
+            }
+            full.SystemConfiguration.ExecuteAddRover(null);
+            full.SystemConfiguration.Rovers[0].BeaconToRangeTo = full.SystemConfiguration.Beacons[1];
+            full.SystemConfiguration.Rovers[1].BeaconToRangeTo = full.SystemConfiguration.Beacons[2];
+            full.SystemConfiguration.ExecuteRemoveBeacon(full.SystemConfiguration.Beacons[0]);
+            Site.SaveConfigurationFile(path, full);
+            var fullLoaded = Site.LoadConfigurationFile(path);
+            Assert.Equal(Site.MaximumNumberOfBeaconsAllowed, fullLoaded.SystemConfiguration.Beacons.Count);
+            Assert.Equal(new uint[] { 2, 3 }, fullLoaded.SystemConfiguration.Rovers.Select(r => r.BeaconToRangeTo.Identifier));
 
             File.WriteAllText(path, "not a site");
             Assert.Null(Site.LoadConfigurationFile(path));

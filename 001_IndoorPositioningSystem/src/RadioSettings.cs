@@ -308,9 +308,7 @@ namespace IndoorPositioningSystem
                 PreambleNumber = data[index++];
                 PowerLevel = data[index++] / 2.0; //Calculate actual level from doubled value sent over bluetooth
                 Flags = data[index++];
-                // Only one byte is read for the threshold, so values above 255 cannot be restored
-                // from this form.
-                LeadingEdgeTimeThreshold = data[index++];
+                LeadingEdgeTimeThreshold = (short)(data[index++] | (data[index++] << 8));
             }
         }
 

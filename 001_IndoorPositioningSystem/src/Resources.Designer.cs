@@ -1176,11 +1176,38 @@ namespace IndoorPositioningSystem {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to VB3i Legacy.
+        /// </summary>
+        public static string Vb3iLegacy {
+            get {
+                return ResourceManager.GetString("Vb3iLegacy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to VIPS.
         /// </summary>
         public static string Vips {
             get {
                 return ResourceManager.GetString("Vips", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VIPS Standalone Kalman Filter Disabled.
+        /// </summary>
+        public static string VipsStandaloneKalmanFilterDisabled {
+            get {
+                return ResourceManager.GetString("VipsStandaloneKalmanFilterDisabled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VIPS Standalone Kalman Filter Enabled.
+        /// </summary>
+        public static string VipsStandaloneKalmanFilterEnabled {
+            get {
+                return ResourceManager.GetString("VipsStandaloneKalmanFilterEnabled", resourceCulture);
             }
         }
         

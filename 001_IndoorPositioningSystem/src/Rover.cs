@@ -27,7 +27,9 @@ namespace IndoorPositioningSystem
     [DataMember(Order = 2)]
     public int BeaconToRangeToIdentifier
     {
-      get => beaconIdentifierToRangeTo;
+      // While there is a beacon object, its friendly identifier is given, so a renumbering after a
+      // beacon is removed is saved too.
+      get => beaconToRangeTo?.FriendlyIdentifier ?? beaconIdentifierToRangeTo;
       set => beaconIdentifierToRangeTo = value;
     }
     public Beacon BeaconToRangeTo

@@ -14,7 +14,7 @@ namespace IndoorPositioningSystem
       Variant = variant;
       // Default format depends on variant and is set on the field, so it does not mark the
       // settings as changed.
-      format = variant == VariantType.Vips ? SerialDataFormat.RangeIdentifiersAndStatus : SerialDataFormat.Nmea;
+      format = variant == VariantType.Vips ? SerialDataFormat.Nmea : SerialDataFormat.RangeIdentifiersAndStatus;
 
       var availableDataFormats = new List<SerialDataFormat>(6);
       foreach (byte item in Enum.GetValues(typeof(SerialDataFormat)).Cast<byte>())
@@ -84,10 +84,10 @@ namespace IndoorPositioningSystem
           case VariantType.Vips:
             // The variant bit stripped when sending is restored before the lookup; unknown values
             // fall back to the variant's default format.
-            Format = (SerialDataFormat)(Enum.IsDefined(typeof(SerialDataFormat), (byte)(data[index] | 0x80)) ? (byte)(data[index] | 0x80) : (byte)SerialDataFormat.RangeIdentifiersAndStatus);
+            Format = (SerialDataFormat)(Enum.IsDefined(typeof(SerialDataFormat), (byte)(data[index] | 0x80)) ? (byte)(data[index] | 0x80) : (byte)SerialDataFormat.Nmea);
             break;
           default:
-            Format = (SerialDataFormat)(Enum.IsDefined(typeof(SerialDataFormat), data[index]) ? data[index] : (byte)SerialDataFormat.Nmea);
+            Format = (SerialDataFormat)(Enum.IsDefined(typeof(SerialDataFormat), data[index]) ? data[index] : (byte)SerialDataFormat.RangeIdentifiersAndStatus);
             break;
         }
         index++;

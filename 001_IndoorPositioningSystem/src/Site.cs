@@ -1327,9 +1327,9 @@ namespace IndoorPositioningSystem
             // here.
             this.SystemConfiguration.OnModeChanged = this.OnModeChanged;
 
-            // Leaves at most MaximumNumberOfBeaconsAllowed - 1 beacons, removing from the end.
-            // Example: 245 beacons are trimmed to 239.
-            while (this.SystemConfiguration.Beacons.Count >= MaximumNumberOfBeaconsAllowed)
+            // Leaves at most MaximumNumberOfBeaconsAllowed beacons, removing from the end.
+            // Example: 245 beacons are trimmed to 240.
+            while (this.SystemConfiguration.Beacons.Count > MaximumNumberOfBeaconsAllowed)
             {
                 this.SystemConfiguration.Beacons.RemoveAt(this.SystemConfiguration.Beacons.Count - 1);
             }
@@ -1614,7 +1614,8 @@ namespace IndoorPositioningSystem
                                 }
                                 else
                                 {
-                                    errorMessage.AppendLine(string.Format(Resources.UnitNotDefined, uniqueId));
+                                    uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
+                                    errorMessage.AppendLine(uploadSummary);
                                 }
                             }
                             else

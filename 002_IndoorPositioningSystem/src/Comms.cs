@@ -26,7 +26,7 @@ namespace IndoorPositioningSystem
     /// S S    site configuration (Site.ConfigurationAsByteArray), then one S Q per beacon row (17 bytes)
     /// M S    rover measurement information (SystemSettings.RoverAsByteArray); with no payload it reads them back
     /// S P    one frame a row: row index, row count, element count, the row cut or padded to the element count
-    /// S E    number of mapping entries; then S F frames: entry count, then friendly id and identifier (uint) each
+    /// S E    number of mapping entries; then S F frames: entry count, then friendly id and identifier (ushort) each
     /// S C    site checksum (ushort)
     /// S M    start of a dynamic upload; S O per beacon row; S K its end
     /// S X    exit LPC mode
@@ -221,7 +221,7 @@ namespace IndoorPositioningSystem
             for (var first = 0; first < mapping.Count && result == TxDataResult.Success; first += entriesPerFrame)
             {
                 var entries = mapping.Skip(first).Take(entriesPerFrame).ToList();
-                result = Set(Command.BeaconMapping, entries.Aggregate(new[] { (byte)entries.Count }, (frame, entry) => frame.Append(entry.FriendlyId).Append(entry.Identifier)), timeoutMilliseconds);
+                result = Set(Command.BeaconMapping, entries.Aggregate(new[] { (byte)entries.Count }, (frame, entry) => frame.Append(entry.FriendlyId).Append((ushort)entry.Identifier)), timeoutMilliseconds);
             }
             message = ErrorText("Error setting beacon mapping.", result);
             return result;
