@@ -134,6 +134,9 @@ namespace Tests
             site.SystemConfiguration.Rovers[1].Identifier = 2;
             Site.CalculatePingTable(site);
             Assert.Equal((true, ""), site.ConfigurationIsValidForUpload());
+
+            var empty = new Site(VariantType.Vips) { Configuration = ConfigurationType.StandAlone };
+            Assert.Equal((false, Resources.PingTableLengthWarning + Environment.NewLine), empty.ConfigurationIsValidForUpload());
         }
 
         [Fact]
@@ -157,12 +160,21 @@ namespace Tests
 
             system.Beacons[3].IsUsedForRanging = true;
             Assert.Equal(new byte[] { 1, 4, 2, 3, 0, 0, 0, 0 }, site.GenerateSearchPattern(system.Beacons));
+            system.Beacons[0].IsUsedForRanging = false;
+            Assert.Equal(new byte[] { 2, 4, 3, 0, 0, 0, 0, 0 }, site.GenerateSearchPattern(system.Beacons));
+            system.Beacons[0].IsUsedForRanging = true;
 
             Site.CalculatePingTable(site);
             Assert.Equal(4, site.NumberOfElementsInPingTable(site.PingTable));
             Assert.Equal(0, site.NumberOfElementsInPingTable(null));
             Assert.Equal(new byte[] { 5, 4, 1, 4, 2, 3 }, site._PingTableAsByteArray.Take(6));
             Assert.Equal(2 + 5 * 4, site._PingTableAsByteArray.Length);
+
+            foreach (var beacon in system.Beacons)
+            {
+                beacon.XMetres = 0;
+            }
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, site.GenerateSearchPattern(system.Beacons).Take(4));
 
             system.Beacons.Clear();
             Site.CalculatePingTable(site);

@@ -164,6 +164,22 @@ namespace Tests
             Receive(WithChecksum("8.250"));
             Assert.Equal((8.25, (byte?)null), (live.Range.Value, live.RoverId));
             Assert.Equal(new[] { 20.0, 8.25 }, live.RangeData);
+
+            // Serial noise in the checksum drops the message; the device's dot decimal is read
+            // whatever the machine's culture.
+            Receive("7.500,zz\r\n");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Thread.Sleep(110);
+                Receive("12.500,1,2,0\r\n");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(12.5, live.Range);
         }
     }
 }

@@ -139,9 +139,10 @@ namespace IndoorPositioningSystem
             }
             set
             {
-                // Snaps to half steps because the byte form carries power doubled. For example,
-                // 18.3 becomes 36.6, rounds to 37 and is stored as 18.5.
-                value = Math.Round(value * 2.0, MidpointRounding.AwayFromZero) / 2.0;
+                // Values above the maximum are clamped, then snapped to half steps because the
+                // byte form carries power doubled. For example, 18.3 becomes 36.6, rounds to 37 and
+                // is stored as 18.5.
+                value = Math.Round(Math.Min(value, PowerLevelMaximum) * 2.0, MidpointRounding.AwayFromZero) / 2.0;
                 SetProperty(ref powerLevel, value, ref hasChanged);
             }
         }

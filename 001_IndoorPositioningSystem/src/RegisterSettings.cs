@@ -62,9 +62,10 @@ namespace IndoorPositioningSystem
                 uint.TryParse(GetHexDataFromString(hexString), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out uint value) ? value : (uint)0;
 
         /// <summary>
-        /// Strips an optional "0x" prefix, matched in any case. A null string throws.
+        /// Strips an optional "0x" prefix, matched in any case. A null string is passed on as null,
+        /// which the parsers above turn into 0.
         /// </summary>
-        private static string GetHexDataFromString(string hexString) => hexString.ToLower().StartsWith("0x") ? hexString.Remove(0, 2) : hexString;
+        private static string GetHexDataFromString(string hexString) => hexString?.ToLower().StartsWith("0x") == true ? hexString.Remove(0, 2) : hexString;
 
         public static int GetSensitivity(List<RegisterSettings> registerSet)
         {

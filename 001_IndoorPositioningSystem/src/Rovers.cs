@@ -172,8 +172,7 @@ namespace IndoorPositioningSystem
 		[DataMember(Order = 7)]
 		public OptionFlags Options
 		{
-			// VPRS always reports no options, whatever has been stored in the backing field.
-			get => Variant == VariantType.Vprs ? OptionFlags.None : options;
+			get => options;
 			private set
 			{
 				SetProperty(ref options, value, ref hasChanged);
@@ -789,11 +788,12 @@ namespace IndoorPositioningSystem
 				byte startTimeSlot;
 				byte endTimeSlot;
 				// The loop index starts at 0, while GetStartSlot and GetEndSlot treat system
-				// number 1 as the first system and compare against the total count.
+				// number 1 as the first system and compare against the total count, so they are
+				// given i + 1.
 				for (byte i = 0; i < systemSettings.Rovers.Count; i++)
 				{
-					startTimeSlot = GetStartSlot((byte)systemSettings.Rovers.Count, i, outputRateHz);
-					endTimeSlot = GetEndSlot((byte)systemSettings.Rovers.Count, i, outputRateHz);
+					startTimeSlot = GetStartSlot((byte)systemSettings.Rovers.Count, (byte)(i + 1), outputRateHz);
+					endTimeSlot = GetEndSlot((byte)systemSettings.Rovers.Count, (byte)(i + 1), outputRateHz);
 
 					// With more than one system, start slots must be at least 1, because slot 0 is
 					// used only by a lone system.
@@ -808,6 +808,7 @@ namespace IndoorPositioningSystem
 				}
 
 				error = error2.ToString();
+				result = error2.Length == 0;
 				return result;
 			}
 		}

@@ -935,8 +935,8 @@ namespace IndoorPositioningSystem
             }
 
             // The table needs one row per beacon plus the search-pattern row. Example: 6 beacons
-            // need 7 rows.
-            if(this.PingTable.Count != this.SystemConfiguration.Beacons.Count + 1)
+            // need 7 rows. A site with no ping table yet gets the same warning.
+            if(this.PingTable?.Count != this.SystemConfiguration.Beacons.Count + 1)
             {
                 message.AppendLine(Resources.PingTableLengthWarning);
             }
@@ -1026,7 +1026,8 @@ namespace IndoorPositioningSystem
 
         /// <summary>
         /// Builds an order in which each next beacon is the one whose nearest pattern member is
-        /// farthest away, starting from beacons[0]. Example: beacons on a line at 0, 10, 20 and 30
+        /// farthest away, starting from the first beacon used for ranging (beacons[0] when none is).
+        /// Only beacons used for ranging join it. Example: beacons on a line at 0, 10, 20 and 30
         /// m give [1, 4, 2, 3]. 30 m is farthest from 0. The beacons at 10 and 20 then tie at 10 m,
         /// and the first index found wins because the test is strictly greater.
         /// </summary>
@@ -1037,12 +1038,13 @@ namespace IndoorPositioningSystem
             {
                 //// First create the search pattern from the list of beacons passed into the method
                 var beaconsUsedForRanging = beacons.Sum(b => b.IsUsedForRanging ? 1 : 0);
-                var searchPatternList = new List<Beacon>(beaconsUsedForRanging) { beacons[0] };
+                var searchPatternList = new List<Beacon>(beaconsUsedForRanging) { beacons.FirstOrDefault(b => b.IsUsedForRanging) ?? beacons[0] };
                 while (searchPatternList.Count < beaconsUsedForRanging)
                 {
                     var minimumDistanceToCheck = 999.0;
-                    //// The minimum out of all beacons. Only beacons not in search pattern are considered
-                    var maximumMinimumDistanceToCheck = 0.0;
+                    //// The minimum out of all beacons. Only beacons not in search pattern are considered.
+                    //// It starts below 0, so a beacon at 0 m from the pattern can still be chosen.
+                    var maximumMinimumDistanceToCheck = -1.0;
                     var maximumDistanceToCheckBeaconIndex = 0;
 
                     //// Example search pattern: {0, 3} in a set {0, 1, 2, 3, 4, 5}
@@ -1531,141 +1533,146 @@ namespace IndoorPositioningSystem
 
             updateConnectedUnit?.Invoke($"{Resources.DetectingUnit}{(bluetoothUnit == null ? "" : $" {IndoorPositioningSystem.Helper.Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName)}")}");
 
-            comPort.OpenPort.Execute(portName);
-            if (comPort.PortIsOpen)
+            try
             {
-                var statusPrefix = bluetoothUnit == null ? "" : $"{IndoorPositioningSystem.Helper.Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName)} : ";
-                uint uniqueId = 0;
-                var unitType = ConnectedUnitType.None;
-
-                // Put unit in transparent/default network id/primary network settings
-                updateStatus?.Invoke($"{statusPrefix}{Resources.SetQuiet}");
-                // This runs before any query, so the unit answers on its default settings.
-                comPort.SetQuiet(2000);
-
-                // Check for firmware version to see if we are actually talking to a unit
-                updateStatus?.Invoke($"{statusPrefix}{Resources.GetUnitInformation}");
-                // The unit's real-time clock is set only on a standard upload. A dynamic upload
-                // leaves it alone. Only 115200 baud is tried.
-                if(comPort.GetFirmwareVersion(true, out var isRover, out var version, out _, out _, out _, out var firmwareMessage, isDynamicUpload ? Comms.RealTimeClockAction.DoNothing : Comms.RealTimeClockAction.Set, out _, new List<int>() { 115200 }))
+                comPort.OpenPort.Execute(portName);
+                if (comPort.PortIsOpen)
                 {
-                    unitType = isRover ? ConnectedUnitType.Rover : ConnectedUnitType.Beacon;
+                    var statusPrefix = bluetoothUnit == null ? "" : $"{IndoorPositioningSystem.Helper.Bluetooth.RemoveTrailingLineFeed(bluetoothUnit.BluetoothInformation.DeviceName)} : ";
+                    uint uniqueId = 0;
+                    var unitType = ConnectedUnitType.None;
 
-                    updateStatus?.Invoke($"{statusPrefix}{Resources.GetProtocolVersion}");
-                    TxDataResult commandResult = comPort.GetProtocolVersion(out int protocolVersion, 5000);
-                    if (commandResult == TxDataResult.Success)
+                    // Put unit in transparent/default network id/primary network settings
+                    updateStatus?.Invoke($"{statusPrefix}{Resources.SetQuiet}");
+                    // This runs before any query, so the unit answers on its default settings.
+                    comPort.SetQuiet(2000);
+
+                    // Check for firmware version to see if we are actually talking to a unit
+                    updateStatus?.Invoke($"{statusPrefix}{Resources.GetUnitInformation}");
+                    // The unit's real-time clock is set only on a standard upload. A dynamic upload
+                    // leaves it alone. Only 115200 baud is tried.
+                    if(comPort.GetFirmwareVersion(true, out var isRover, out var version, out _, out _, out _, out var firmwareMessage, isDynamicUpload ? Comms.RealTimeClockAction.DoNothing : Comms.RealTimeClockAction.Set, out _, new List<int>() { 115200 }))
                     {
-                        // Units reporting a protocol newer than CurrentProtocolVersion are
-                        // refused. Units reporting an equal or older one proceed, and
-                        // ConfigurationAsByteArray picks the layout for their version.
-                        if (CurrentProtocolVersion >= protocolVersion)
+                        unitType = isRover ? ConnectedUnitType.Rover : ConnectedUnitType.Beacon;
+
+                        updateStatus?.Invoke($"{statusPrefix}{Resources.GetProtocolVersion}");
+                        TxDataResult commandResult = comPort.GetProtocolVersion(out int protocolVersion, 5000);
+                        if (commandResult == TxDataResult.Success)
                         {
-                            updateStatus?.Invoke($"{statusPrefix}{Resources.ReadUnitSerialNumber}");
-                            commandResult = comPort.GetBeaconUniqueIdentifier(out uniqueId, 5000);
-
-                            if (commandResult == TxDataResult.Success)
+                            // Units reporting a protocol newer than CurrentProtocolVersion are
+                            // refused. Units reporting an equal or older one proceed, and
+                            // ConfigurationAsByteArray picks the layout for their version.
+                            if (CurrentProtocolVersion >= protocolVersion)
                             {
-                                // This can change unitType, from Beacon to Rover, or from None
-                                // after a rover takes over an identifier. None means the unit is
-                                // not in this site.
-                                unitType = IsConnectedUnitValidForCurrentConfiguration(unitType, uniqueId, site.SystemConfiguration, allowSavingOfSettings);
+                                updateStatus?.Invoke($"{statusPrefix}{Resources.ReadUnitSerialNumber}");
+                                commandResult = comPort.GetBeaconUniqueIdentifier(out uniqueId, 5000);
 
-                                if (unitType != ConnectedUnitType.None)
+                                if (commandResult == TxDataResult.Success)
                                 {
-                                    if (unitType == ConnectedUnitType.Rover)
-                                    {
-                                        resultUnit = site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
-                                    }
-                                    else
-                                    {
-                                        resultUnit = site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId);
-                                    }
+                                    // This can change unitType, from Beacon to Rover, or from None
+                                    // after a rover takes over an identifier. None means the unit is
+                                    // not in this site.
+                                    unitType = IsConnectedUnitValidForCurrentConfiguration(unitType, uniqueId, site.SystemConfiguration, allowSavingOfSettings);
 
-                                    // The unit is marked as configuring before the upload, so the
-                                    // status is visible while it runs.
-                                    resultUnit.Status = BeaconStatus.Configuring;
-
-                                    updateConnectedUnit?.Invoke($"{(unitType == ConnectedUnitType.Rover ? Resources.ConnectedToRover : Resources.ConnectedToBeacon)} ID: {uniqueId}");
-
-                                    if (isDynamicUpload)
+                                    if (unitType != ConnectedUnitType.None)
                                     {
-                                        result = DynamicUploadToVips(site, comPort, uniqueId, unitType == ConnectedUnitType.Rover, protocolVersion, updateStatus, updateConnectedUnit, errorMessage, ref uploadSummary, timeoutMilliseconds, statusPrefix);
-                                    }
-                                    else
-                                    {
-                                        result = StandardUploadToVips(site, comPort, uniqueId, unitType == ConnectedUnitType.Rover, protocolVersion, updateStatus, updateConnectedUnit, errorMessage, ref uploadSummary, timeoutMilliseconds, statusPrefix);
-                                    }
-
-                                    if (resultUnit != null)
-                                    {
-                                        if (result)
+                                        if (unitType == ConnectedUnitType.Rover)
                                         {
-                                            resultUnit.Status = BeaconStatus.Configured;
-                                            // A configured unit is cleared from the Bluetooth
-                                            // selection, so a batch upload does not send to it
-                                            // again.
-                                            resultUnit.IsSelectedForBluetoothUpload = false;
+                                            resultUnit = site.SystemConfiguration.Rovers.First(r => r.Identifier == uniqueId);
                                         }
                                         else
                                         {
-                                            resultUnit.Status = BeaconStatus.Error;
+                                            resultUnit = site.SystemConfiguration.Beacons.First(b => b.Identifier == uniqueId);
                                         }
+
+                                        // The unit is marked as configuring before the upload, so the
+                                        // status is visible while it runs.
+                                        resultUnit.Status = BeaconStatus.Configuring;
+
+                                        updateConnectedUnit?.Invoke($"{(unitType == ConnectedUnitType.Rover ? Resources.ConnectedToRover : Resources.ConnectedToBeacon)} ID: {uniqueId}");
+
+                                        if (isDynamicUpload)
+                                        {
+                                            result = DynamicUploadToVips(site, comPort, uniqueId, unitType == ConnectedUnitType.Rover, protocolVersion, updateStatus, updateConnectedUnit, errorMessage, ref uploadSummary, timeoutMilliseconds, statusPrefix);
+                                        }
+                                        else
+                                        {
+                                            result = StandardUploadToVips(site, comPort, uniqueId, unitType == ConnectedUnitType.Rover, protocolVersion, updateStatus, updateConnectedUnit, errorMessage, ref uploadSummary, timeoutMilliseconds, statusPrefix);
+                                        }
+
+                                        if (resultUnit != null)
+                                        {
+                                            if (result)
+                                            {
+                                                resultUnit.Status = BeaconStatus.Configured;
+                                                // A configured unit is cleared from the Bluetooth
+                                                // selection, so a batch upload does not send to it
+                                                // again.
+                                                resultUnit.IsSelectedForBluetoothUpload = false;
+                                            }
+                                            else
+                                            {
+                                                resultUnit.Status = BeaconStatus.Error;
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
+                                        errorMessage.AppendLine(uploadSummary);
                                     }
                                 }
                                 else
                                 {
-                                    uploadSummary = string.Format(Resources.UnitNotDefined, uniqueId);
-                                    errorMessage.AppendLine(uploadSummary);
+                                    errorMessage.AppendLine($"{Resources.ErrorReadingUnitIdentifier}{Environment.NewLine}{commandResult}");
+                                    uploadSummary = Resources.ErrorReadingUnitIdentifier;
                                 }
                             }
                             else
                             {
-                                errorMessage.AppendLine($"{Resources.ErrorReadingUnitIdentifier}{Environment.NewLine}{commandResult}");
-                                uploadSummary = Resources.ErrorReadingUnitIdentifier;
+                                errorMessage.AppendLine($"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}");
+                                uploadSummary = $"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}";
                             }
                         }
                         else
                         {
-                            errorMessage.AppendLine($"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}");
-                            uploadSummary = $"{Resources.SoftwareIsOutOfDate}{Environment.NewLine}{Resources.PleaseUpgradeToLatestVersion}";
+                            errorMessage.AppendLine($"{Resources.ErrorReadingProtocolVersion}{Environment.NewLine}{commandResult}");    
+                            uploadSummary = Resources.ErrorReadingProtocolVersion;
                         }
                     }
                     else
                     {
-                        errorMessage.AppendLine($"{Resources.ErrorReadingProtocolVersion}{Environment.NewLine}{commandResult}");    
-                        uploadSummary = Resources.ErrorReadingProtocolVersion;
+                        errorMessage.AppendLine(Resources.ErrorReadingUnitInformation);
+                        if (!string.IsNullOrEmpty(firmwareMessage))
+                        {
+                            errorMessage.AppendLine(firmwareMessage);
+                        }
+
+                        uploadSummary = Resources.ErrorReadingUnitInformation;
                     }
+
+                    // An empty uploadSummary at this point is what GetUploadSummary reports as
+                    // success, so every failure branch above has to set a non-empty summary or the
+                    // unit is listed as successful.
+                    uploadSummary = GetUploadSummary(site.FileName, unitType, uniqueId, version, uploadSummary);
                 }
                 else
                 {
-                    errorMessage.AppendLine(Resources.ErrorReadingUnitInformation);
-                    if (!string.IsNullOrEmpty(firmwareMessage))
-                    {
-                        errorMessage.AppendLine(firmwareMessage);
-                    }
-
-                    uploadSummary = Resources.ErrorReadingUnitInformation;
+                    errorMessage.AppendLine(Resources.FailedToOpenComPort);
                 }
-
-                // An empty uploadSummary at this point is what GetUploadSummary reports as
-                // success, so every failure branch above has to set a non-empty summary or the
-                // unit is listed as successful.
-                uploadSummary = GetUploadSummary(site.FileName, unitType, uniqueId, version, uploadSummary);
             }
-            else
+            finally
             {
-                errorMessage.AppendLine(Resources.FailedToOpenComPort);
-            }
-
-            // The port is closed on every path, including when it failed to open. Bluetooth ports
-            // also get their cleanup.
-            if (bluetoothUnit != null)
-            {
-                comPort.ClosePortAndCleanup();
-            }
-            else
-            {
-                comPort.ClosePort.Execute(null);
+                // The port is closed on every path, including when it failed to open or the upload
+                // threw. Bluetooth ports also get their cleanup.
+                if (bluetoothUnit != null)
+                {
+                    comPort.ClosePortAndCleanup();
+                }
+                else
+                {
+                    comPort.ClosePort.Execute(null);
+                }
             }
 
             return (resultUnit, result, errorMessage.ToString(), uploadSummary);

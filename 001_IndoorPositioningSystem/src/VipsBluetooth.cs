@@ -162,30 +162,36 @@ namespace IndoorPositioningSystem
                 IsScanning = true;
                 // Drops the current connection before discovery starts.
                 RemoveConnectedDevice(null, null);
-                await Task.Run(() =>
+                try
                 {
-                    try
+                    await Task.Run(() =>
                     {
-                        bool isScanning = true;
-                        // Discovery repeats while the last pass unpaired any device, so the final
-                        // list comes from a pass that found no stale pairings.
-                        while (isScanning)
+                        try
                         {
-                            (devices, isScanning) = ScanForVipsDevices();
+                            bool isScanning = true;
+                            // Discovery repeats while the last pass unpaired any device, so the final
+                            // list comes from a pass that found no stale pairings.
+                            while (isScanning)
+                            {
+                                (devices, isScanning) = ScanForVipsDevices();
+                            }
+                            RacelogicVipsDevices = new ReadOnlyCollection<BluetoothDeviceInfo>(devices);
+                            RaisePropertyChanged("RacelogicVipsDevices");
+                            result = true;
                         }
-                        RacelogicVipsDevices = new ReadOnlyCollection<BluetoothDeviceInfo>(devices);
-                        RaisePropertyChanged("RacelogicVipsDevices");
-                        result = true;
-                    }
-                    catch (PlatformNotSupportedException e)
-                    {
-                        error = e.Message + Environment.NewLine + BluetoothResources.CheckBluetoothIsEnabled;
-                        Messenger.Default.Send<ShowWarningParam>(new ShowWarningParam(e.Message + Environment.NewLine + BluetoothResources.CheckBluetoothIsEnabled));
-                    }
-                });
-                // Reached after the scan task ends whether it succeeded or failed, so the flag
-                // never stays set after a platform error.
-                IsScanning = false;
+                        catch (PlatformNotSupportedException e)
+                        {
+                            error = e.Message + Environment.NewLine + BluetoothResources.CheckBluetoothIsEnabled;
+                            Messenger.Default.Send<ShowWarningParam>(new ShowWarningParam(e.Message + Environment.NewLine + BluetoothResources.CheckBluetoothIsEnabled));
+                        }
+                    });
+                }
+                finally
+                {
+                    // Runs after the scan task ends whether it succeeded or threw, so the flag never
+                    // stays set after an error.
+                    IsScanning = false;
+                }
             }
             return new ValueTuple<bool, string, ReadOnlyCollection<BluetoothDeviceInfo>>(result, error, new ReadOnlyCollection<BluetoothDeviceInfo>(devices ?? new List<BluetoothDeviceInfo>()));
         }

@@ -297,7 +297,7 @@ namespace IndoorPositioningSystem
           Port.Write(data, 0, data.Length);
 
           // With forceSuccess, no reply is awaited and the response is read from whatever
-          // CrcString holds at that moment.
+          // CrcString holds at that moment; an empty or short one still counts as success.
           txSuccess = forceSuccess == true ? TxDataResult.Success : Timeout(timeoutMilliSeconds);
           if (txSuccess == TxDataResult.Success)
           {
@@ -317,7 +317,7 @@ namespace IndoorPositioningSystem
             }
             else
             {
-              txSuccess = TxDataResult.ResponseError;
+              txSuccess = forceSuccess == true ? TxDataResult.Success : TxDataResult.ResponseError;
             }
           }
           else
@@ -391,17 +391,22 @@ namespace IndoorPositioningSystem
 
     private void FlushRxTx()
     {
-      if (IsOpen == true)
+      // The receive handler holds PortLock and the parser thread ReturnedDataLock while they move
+      // the indices, so both are taken before the indices are reset.
+      lock (PortLock)
       {
-        DiscardOutBuffer();
-        DiscardInBuffer();
-      }
-      ReadIndex = 0;
-      WriteIndex = 0;
-      lock (ReturnedDataLock)
-      {
-        ReturnedData.Clear();
-        CrcString.Clear();
+        if (IsOpen == true)
+        {
+          DiscardOutBuffer();
+          DiscardInBuffer();
+        }
+        lock (ReturnedDataLock)
+        {
+          ReadIndex = 0;
+          WriteIndex = 0;
+          ReturnedData.Clear();
+          CrcString.Clear();
+        }
       }
       CrcError = false;
     }

@@ -157,6 +157,15 @@ namespace VPRS.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Error reading the radio settings..
+        /// </summary>
+        internal static string ErrorReadingRadioSettings {
+            get {
+                return ResourceManager.GetString("ErrorReadingRadioSettings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Error reading the serial configuration..
         /// </summary>
         internal static string ErrorReadingSerialConfiguration {

@@ -304,7 +304,7 @@ namespace VPRS.ViewModels
             try
             {
                 // An unreadable file, invalid JSON, or a file whose content deserialises to null
-                // ends in the catch block, and the method returns null.
+                // ends in the catch block, which shows the error, and the method returns null.
                 data = (ConfigurationSettings)JsonConvert.DeserializeObject(File.ReadAllText(filename), typeof(ConfigurationSettings));
                 data.fileName = filename;
                 // Sets the baselines and clears the flags, so a freshly loaded file reports no
@@ -316,6 +316,7 @@ namespace VPRS.ViewModels
             catch (Exception err)
             {
                 Console.WriteLine(err.Message);
+                Messenger.Default.Send<ShowWarningParam>(new ShowWarningParam(err.Message));
             }
 
             return data;

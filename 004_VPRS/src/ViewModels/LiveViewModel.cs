@@ -160,12 +160,12 @@ namespace VPRS.ViewModels
                         isMessageFound = true;
 
                         // Strip the leading and trailing line terminators from the message to parse
-                        returnData = new byte[MsgString.Count - 4];
+                        returnData = new byte[Math.Max(MsgString.Count - 4, 0)];
                         // The body length is Count minus 4, for the two leading and two trailing
                         // terminator bytes. With Count of 3, which only happens when the leading
-                        // CR is not followed by LF, this length is negative and throws, which the
-                        // catch below logs.
-                        MsgString.CopyTo(2, returnData, 0, MsgString.Count - 4);
+                        // CR is not followed by LF, the body is empty: no message is returned and
+                        // the trailing pair starts the next one.
+                        MsgString.CopyTo(2, returnData, 0, returnData.Length);
 
                         // Clear the message after extracting the appropriate data
                         MsgString.Clear();
@@ -215,7 +215,7 @@ namespace VPRS.ViewModels
                 byte? status = null;
 
                 // Only valid if value can be converted to a floating point value
-                var rangeFound = double.TryParse(Encoding.ASCII.GetString(currentMessage, 0, positionOfDecimal + 4), out timeOfArrival);
+                var rangeFound = double.TryParse(Encoding.ASCII.GetString(currentMessage, 0, positionOfDecimal + 4), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out timeOfArrival);
                 if (rangeFound)
                 {
                     // One comma means the body is "range,checksum". Three commas mean
@@ -244,8 +244,8 @@ namespace VPRS.ViewModels
                         }
                         else
                         {
-                            // Parse the checksum - ignore this message if it does not match
-                            rangeFound = ushort.Parse(Encoding.ASCII.GetString(currentMessage, positionOfComma + 1, currentMessage.Length - (positionOfComma + 1)), System.Globalization.NumberStyles.HexNumber) == (ushort)Checksum.Calculate(currentMessage, (uint)(positionOfDecimal + 4), 4129u);
+                            // Parse the checksum - ignore this message if it is not hexadecimal or does not match
+                            rangeFound = ushort.TryParse(Encoding.ASCII.GetString(currentMessage, positionOfComma + 1, currentMessage.Length - (positionOfComma + 1)), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var checksum) && checksum == (ushort)Checksum.Calculate(currentMessage, (uint)(positionOfDecimal + 4), 4129u);
                         }
                     }
                 }

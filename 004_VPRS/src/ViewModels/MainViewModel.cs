@@ -284,7 +284,7 @@ namespace VPRS.ViewModels
 
         private bool CanUploadSettings(object param)
         {
-            return !string.IsNullOrEmpty(param as string);
+            return !this.IsBusy && !string.IsNullOrEmpty(param as string);
         }
 
         /// <summary>
@@ -629,6 +629,11 @@ namespace VPRS.ViewModels
                             // while settingsRead remains true.
                             this.GetCanSettings(out canSettings);
                         }
+                        else
+                        {
+                            error = Resources.ErrorReadingSerialConfiguration;
+                            settingsRead = false;
+                        }
                     }
                     else
                     {
@@ -639,6 +644,7 @@ namespace VPRS.ViewModels
                 else
                 {
                     error = Resources.FailedToEnterLpcMode;
+                    settingsRead = false;
                 }
             }
             else
@@ -667,7 +673,7 @@ namespace VPRS.ViewModels
                 }
                 else
                 {
-                    error = Resources.ErrorReadingSerialConfiguration;
+                    error = Resources.ErrorReadingRadioSettings;
                     settingsRead = false;
                 }
             }
