@@ -165,7 +165,7 @@ namespace IndoorPositioningSystem
     /// <summary>
     /// Byte packing helpers. The List overloads add to the same list and return it for chaining.
     /// </summary>
-    static class ExtensionMethodsWibble
+    static class BytePackingExtensions
     {
         internal static List<byte> Append(this List<byte> @this, byte data)
         {
@@ -206,14 +206,14 @@ namespace IndoorPositioningSystem
 
         internal static List<byte> Append(this List<byte> @this, uint data)
         {
-            var u = new Union { utemp = data };
+            var u = new Union { uintData = data };
             // Not the neatest, but I can't see the point of doing an iterations thing for such a fixed number:
             return @this.Append(u.b0_LSB).Append(u.b1).Append(u.b2).Append(u.b3_MSB);
         }
 
         internal static List<byte> Append(this List<byte> @this, int data)
         {
-            var u = new Union { temp = data };
+            var u = new Union { intData = data };
             // Not the neatest, but I can't see the point of doing an iterations thing for such a fixed number:
             return @this.Append(u.b0_LSB).Append(u.b1).Append(u.b2).Append(u.b3_MSB);
         }

@@ -673,7 +673,7 @@ namespace IndoorPositioningSystem
         /// <summary>
         /// Gets the ping table and the associated data that goes with it (preceeded by the length of the ping table)
         /// </summary>
-        public byte[] _PingTableAsByteArray
+        public byte[] PingTableAsByteArray
         {
             // The layout is one byte for the row count, one for the element count, then each row
             // at the element-count length, matching the ping-table part of Checksum. A null table
@@ -798,7 +798,7 @@ namespace IndoorPositioningSystem
                     }
 
                     // Use high accuracy when the average distance from each beacon to the beacon it ranges to is small enough
-                    return this.PingTable.Skip(1).Average(p => this.GetDistanceBetweeenBeacons(this.SystemConfiguration.Beacons[p[0] - 1], this.SystemConfiguration.Beacons[this.BeaconToRangeTo(p, MaximumNumberOfBeaconsForAutoModeBeforeDistanceCheckRequired) - 1])) < MaximumDistanceForAutoModeToReturnHighDynamics ? ModeType.HighAccuracy : ModeType.HighDynamics;
+                    return this.PingTable.Skip(1).Average(p => this.GetDistanceBetweenBeacons(this.SystemConfiguration.Beacons[p[0] - 1], this.SystemConfiguration.Beacons[this.BeaconToRangeTo(p, MaximumNumberOfBeaconsForAutoModeBeforeDistanceCheckRequired) - 1])) < MaximumDistanceForAutoModeToReturnHighDynamics ? ModeType.HighAccuracy : ModeType.HighDynamics;
                 }
 
                 return this.SystemConfiguration.Mode;
@@ -815,7 +815,7 @@ namespace IndoorPositioningSystem
             set => this.SetProperty(ref this.positionOutput, value, ref this.hasChanged);
         }
 
-        private double GetDistanceBetweeenBeacons(Beacon beacon1, Beacon beacon2)
+        private double GetDistanceBetweenBeacons(Beacon beacon1, Beacon beacon2)
         {
             // Pairing a beacon with itself returns MaximumDistanceBetweenBeacons, which is
             // int.MaxValue by default, rather than its real distance. This is what makes padded
@@ -1469,7 +1469,7 @@ namespace IndoorPositioningSystem
         private RadioSettings radioSettings = new RadioSettings(SupportedFunctions.Contains(53));
         private SystemSettings systemSettings = new SystemSettings(VariantType.Vips, SupportedFunctions.Contains(55));
 
-        protected internal bool disposed { get; private set; } = false;
+        protected internal bool IsDisposed { get; private set; } = false;
 
         static Site()
         {
@@ -1483,13 +1483,13 @@ namespace IndoorPositioningSystem
         {
             this.DisposeOfThis();
             // Stops the finaliser calling Dispose again. Repeat calls are no-ops because
-            // DisposeOfThis checks disposed.
+            // DisposeOfThis checks IsDisposed.
             GC.SuppressFinalize(this);
         }
 
         protected virtual void DisposeOfThis()
         {
-            if (!disposed)
+            if (!IsDisposed)
             {
                 var beacons = this.SystemConfiguration?.Beacons;
                 if (beacons != null)
@@ -1505,7 +1505,7 @@ namespace IndoorPositioningSystem
                 Messenger.Default.Unregister<List<RegisterSettings>>(this, this.OnRegisterSettingsChanged);
                 Messenger.Default.Unregister<OutputRate>(this, this.OnOutputRateChanged);
 
-                disposed = true;
+                IsDisposed = true;
             }
         }
 
@@ -1683,7 +1683,7 @@ namespace IndoorPositioningSystem
         /// first failure stops the upload and records its own summary. The checksum goes last
         /// because it covers everything sent before it.
         /// </summary>
-        private static bool StandardUploadToVips(Site site, Comms comPort, uint uniqueId, bool isRover, int protocolVersion, Action<string> updateStatus, Action<string> updateConnectedUnit, StringBuilder message, ref string uploadSummary, int timeoutMilliseconds, string bluetoothDesciptor)
+        private static bool StandardUploadToVips(Site site, Comms comPort, uint uniqueId, bool isRover, int protocolVersion, Action<string> updateStatus, Action<string> updateConnectedUnit, StringBuilder message, ref string uploadSummary, int timeoutMilliseconds, string statusPrefix)
         {
             bool result = false;
 
@@ -1696,7 +1696,7 @@ namespace IndoorPositioningSystem
             {
                 if (isRover)
                 {
-                    updateStatus?.Invoke(bluetoothDesciptor + Resources.SetMeasurementInformation);
+                    updateStatus?.Invoke(statusPrefix + Resources.SetMeasurementInformation);
                     // First does not guard against a missing rover.
                     // IsConnectedUnitValidForCurrentConfiguration has already ensured a rover with
                     // this identifier exists, or has just assigned it.
@@ -1705,27 +1705,27 @@ namespace IndoorPositioningSystem
 
                 if (commandResult == TxDataResult.Success)
                 {
-                    updateStatus?.Invoke(bluetoothDesciptor + Resources.SetRadioConfiguration);
+                    updateStatus?.Invoke(statusPrefix + Resources.SetRadioConfiguration);
                     commandResult = comPort.SetUwbRadioConfiguration(site.Radio.AsByteArray, (byte)(site.RegisterSet?.Count ?? 0), site.RegisterSetAsByteArray(site.RegisterSet), timeoutMilliseconds);
 
                     if (commandResult == TxDataResult.Success)
                     {
-                        updateStatus?.Invoke(bluetoothDesciptor + Resources.SetPingTable);
+                        updateStatus?.Invoke(statusPrefix + Resources.SetPingTable);
                         commandResult = comPort.SetPingTable(site.NumberOfElementsInPingTable(site.PingTable), site.PingTable, out configurationMessage, timeoutMilliseconds);
 
                         if (commandResult == TxDataResult.Success)
                         {
-                            updateStatus?.Invoke(bluetoothDesciptor + Resources.SetBeaconMapping);
+                            updateStatus?.Invoke(statusPrefix + Resources.SetBeaconMapping);
                             commandResult = comPort.SetBeaconMapping(site.BeaconMapping, out configurationMessage, (byte)50, timeoutMilliseconds);
 
                             if (commandResult == TxDataResult.Success)
                             {
-                                updateStatus?.Invoke(bluetoothDesciptor + Resources.SetSiteChecksum);
+                                updateStatus?.Invoke(statusPrefix + Resources.SetSiteChecksum);
                                 commandResult = comPort.SetSiteConfigurationChecksum(site.Checksum(site.Identifier, protocolVersion), timeoutMilliseconds);
 
                                 if (commandResult == TxDataResult.Success)
                                 {
-                                    updateStatus?.Invoke(bluetoothDesciptor + Resources.ResetUnit);
+                                    updateStatus?.Invoke(statusPrefix + Resources.ResetUnit);
                                     // Success is declared once the checksum is accepted. The
                                     // result of the reset is not checked.
                                     comPort.ResetMicrocontroller();
@@ -1776,7 +1776,7 @@ namespace IndoorPositioningSystem
         /// command. It sends no site configuration, radio settings or checksum, and is refused for
         /// beacons.
         /// </summary>
-        private static bool DynamicUploadToVips(Site site, Comms comPort, uint uniqueId, bool isRover, int protocolVersion, Action<string> updateStatus, Action<string> updateConnectedUnit, StringBuilder message, ref string uploadSummary, int timeoutMilliseconds, string bluetoothDesciptor)
+        private static bool DynamicUploadToVips(Site site, Comms comPort, uint uniqueId, bool isRover, int protocolVersion, Action<string> updateStatus, Action<string> updateConnectedUnit, StringBuilder message, ref string uploadSummary, int timeoutMilliseconds, string statusPrefix)
         {
             bool result = false;
 
@@ -1787,12 +1787,12 @@ namespace IndoorPositioningSystem
                 return result;
             }
 
-            updateStatus?.Invoke(bluetoothDesciptor + Resources.SetDynamicSiteConfiguration);
+            updateStatus?.Invoke(statusPrefix + Resources.SetDynamicSiteConfiguration);
             TxDataResult commandResult = comPort.StartDynamicUpload(5000);
 
             if (commandResult == TxDataResult.Success)
             {
-                updateStatus?.Invoke(bluetoothDesciptor + Resources.SetPingTable);
+                updateStatus?.Invoke(statusPrefix + Resources.SetPingTable);
                 commandResult = comPort.SetPingTable(site.NumberOfElementsInPingTable(site.PingTable), site.PingTable, out string configurationMessage, timeoutMilliseconds);
 
                 if (commandResult == TxDataResult.Success)

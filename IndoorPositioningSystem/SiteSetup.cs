@@ -136,17 +136,17 @@ namespace IndoorPositioningSystem
         return null;
       }
       // Returns null for a type/command pair the command's attribute does not allow.
-      return Encoding.ASCII.GetBytes(GetCommandAsString(commandType, command)).Append(ChecksumedData(data));
+      return Encoding.ASCII.GetBytes(GetCommandAsString(commandType, command)).Append(ChecksummedData(data));
     }
 
-    internal byte[] GetCommand(char char1, char char2, byte[] data = null) => Encoding.ASCII.GetBytes(GetCommandAsString(char1, char2)).Append(ChecksumedData(data));
+    internal byte[] GetCommand(char char1, char char2, byte[] data = null) => Encoding.ASCII.GetBytes(GetCommandAsString(char1, char2)).Append(ChecksummedData(data));
 
     /// <summary>
     /// Appends a length equal to payload plus 2 checksum bytes, then the payload, then a CRC using
     /// polynomial 0x1021. With no payload the length is 2 and the checksum 0, giving the 10-byte
     /// minimum frame.
     /// </summary>
-    private byte[] ChecksumedData(byte[] data) =>
+    private byte[] ChecksummedData(byte[] data) =>
       (data != null && data.Length > 0) ?
           new byte[0].Append((uint)(data.Length + 2)).Append(data).Append((ushort)Checksum.Calculate(data, (uint)data.Length, 0x1021)) :
           new byte[0].Append(2U).Append((ushort)0);

@@ -9,8 +9,8 @@ namespace IndoorPositioningSystem
     internal struct Union
     {
         [FieldOffset(0)] internal float data;
-        [FieldOffset(0)] internal int temp;
-        [FieldOffset(0)] internal uint utemp;
+        [FieldOffset(0)] internal int intData;
+        [FieldOffset(0)] internal uint uintData;
         [FieldOffset(0)] internal byte b0_LSB;
         [FieldOffset(1)] internal byte b1;
         [FieldOffset(2)] internal byte b2;

@@ -6,13 +6,13 @@ namespace IndoorPositioningSystem
     /// </summary>
     public struct YesNoQueryMessageParam
     {
-        public Action<bool> OnYeNoQuery;
+        public Action<bool> OnYesNoQuery;
         public string Question;
 
         public YesNoQueryMessageParam(string question, Action<bool> onYesNoQuery)
         {
             Question = question;
-            OnYeNoQuery = onYesNoQuery;
+            OnYesNoQuery = onYesNoQuery;
         }
     }
 }

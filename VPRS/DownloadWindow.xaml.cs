@@ -12,7 +12,7 @@ namespace VPRS
     /// </summary>
     public partial class DownloadWindow : Window
     {
-        public DownloadWindow(Action onClosing, ConnectedUnitType unitType, uint serialNumber, byte beaconId, Version firmwareVersion, (byte[] magicRover, byte[] radio, byte[] can, byte[] serial) settings)
+        public DownloadWindow(Action onClosing, ConnectedUnitType unitType, uint serialNumber, byte beaconId, Version firmwareVersion, (byte[] measurementInformation, byte[] radio, byte[] can, byte[] serial) settings)
         {
             InitializeComponent();
             Closed += (sender, e) => onClosing?.Invoke();
@@ -30,7 +30,7 @@ namespace VPRS
             }
 
             // The measurement bytes are laid out as SystemSettings.RoverAsByteArray writes them.
-            var rover = settings.magicRover;
+            var rover = settings.measurementInformation;
             if (rover?.Length >= 6)
             {
                 rows.Add(Row(Shared.RoverId, (byte)(rover[0] - 249)));

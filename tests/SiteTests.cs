@@ -167,8 +167,8 @@ namespace Tests
             Site.CalculatePingTable(site);
             Assert.Equal(4, site.NumberOfElementsInPingTable(site.PingTable));
             Assert.Equal(0, site.NumberOfElementsInPingTable(null));
-            Assert.Equal(new byte[] { 5, 4, 1, 4, 2, 3 }, site._PingTableAsByteArray.Take(6));
-            Assert.Equal(2 + 5 * 4, site._PingTableAsByteArray.Length);
+            Assert.Equal(new byte[] { 5, 4, 1, 4, 2, 3 }, site.PingTableAsByteArray.Take(6));
+            Assert.Equal(2 + 5 * 4, site.PingTableAsByteArray.Length);
 
             foreach (var beacon in system.Beacons)
             {

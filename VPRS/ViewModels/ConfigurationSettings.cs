@@ -442,7 +442,7 @@ namespace VPRS.ViewModels
 
         #region Dispose
 
-        protected internal bool disposed { get; private set; }
+        protected internal bool IsDisposed { get; private set; }
 
         public void Dispose()
         {
@@ -454,10 +454,10 @@ namespace VPRS.ViewModels
         {
             // The flag makes repeated calls from Dispose and the finalizer do nothing after the
             // first.
-            if (!disposed)
+            if (!IsDisposed)
             {
                 GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister<List<RegisterSettings>>(this, OnRegisterSettingsChanged);
-                disposed = true;
+                IsDisposed = true;
             }
         }
 

@@ -331,7 +331,7 @@ namespace VPRS.ViewModels
                 this.ComPort.ParseLiveData = false;
                 var unitSerialNumber = 0U;
                 byte beaconId = 0;
-                (byte[] magicRover, byte[] radio, byte[] can, byte[] serial) settings = (null, null, null, null);
+                (byte[] measurementInformation, byte[] radio, byte[] can, byte[] serial) settings = (null, null, null, null);
                 var settingsRead = false;
 
                 var connectedUnit = GetConnectedUnitType(out var cuFirmware);
@@ -602,10 +602,10 @@ namespace VPRS.ViewModels
         /// succeeded. A beacon reads its friendly identifier instead. Both then read radio settings
         /// and the unit serial number. The settings tuple is all nulls whenever this returns false.
         /// </summary>
-        private bool ReadCurrentSettings(ConnectedUnitType connectedUnit, Comms port, out uint unitSerialNumber, out byte beaconId, out (byte[] magicRover, byte[] radio, byte[] can, byte[] serial) settings, out string error)
+        private bool ReadCurrentSettings(ConnectedUnitType connectedUnit, Comms port, out uint unitSerialNumber, out byte beaconId, out (byte[] measurementInformation, byte[] radio, byte[] can, byte[] serial) settings, out string error)
         {
             var settingsRead = true;
-            byte[] magicRoverSettings = null;
+            byte[] measurementInformationSettings = null;
             byte[] radioSettings = null;
             byte[] canSettings = null;
             byte[] serialSettings = null;
@@ -619,7 +619,7 @@ namespace VPRS.ViewModels
                 if (port.EnterLpcMode())
                 {
                     Status = Resources.ReadMeasurementInformationSettings;
-                    if (this.GetMeasurementInformationSettings(out magicRoverSettings))
+                    if (this.GetMeasurementInformationSettings(out measurementInformationSettings))
                     {
                         Status = Resources.ReadSerialSettings;
                         if (this.GetSerialSettings(out serialSettings))
@@ -690,7 +690,7 @@ namespace VPRS.ViewModels
             }
 
             Status = "";
-            settings = settingsRead ? (magicRoverSettings, radioSettings, canSettings, serialSettings) : ( null, null, null, null);
+            settings = settingsRead ? (measurementInformationSettings, radioSettings, canSettings, serialSettings) : ( null, null, null, null);
             return settingsRead;
         }
 
@@ -785,7 +785,7 @@ namespace VPRS.ViewModels
 
             // The site configuration and checksum are both built with index 0 and the unit's own
             // protocol version, so the checksum matches the bytes that were sent.
-            var result = this.ComPort.SetSiteConfiguration(site.ConfigurationAsByteArray(0, protocolVersion), site.NumberOfBeacons, site.BeaconAsByteArray(site.SystemConfiguration.Beacons), out var verificiationData, this.TimeoutMilliseconds);
+            var result = this.ComPort.SetSiteConfiguration(site.ConfigurationAsByteArray(0, protocolVersion), site.NumberOfBeacons, site.BeaconAsByteArray(site.SystemConfiguration.Beacons), out var configurationMessage, this.TimeoutMilliseconds);
             if (result == TxDataResult.Success)
             {
                 Status = Resources.SetRadioConfiguration;
@@ -793,11 +793,11 @@ namespace VPRS.ViewModels
                 if (result == TxDataResult.Success)
                 {
                     Status = Resources.SetPingTable;
-                    result = this.ComPort.SetPingTable(site.NumberOfElementsInPingTable(site.PingTable), site.PingTable, out verificiationData, this.TimeoutMilliseconds);
+                    result = this.ComPort.SetPingTable(site.NumberOfElementsInPingTable(site.PingTable), site.PingTable, out configurationMessage, this.TimeoutMilliseconds);
                     if (result == TxDataResult.Success)
                     {
                         Status = Resources.SetBeaconMapping;
-                        result = this.ComPort.SetBeaconMapping(site.BeaconMapping, out verificiationData, 50, this.TimeoutMilliseconds);
+                        result = this.ComPort.SetBeaconMapping(site.BeaconMapping, out configurationMessage, 50, this.TimeoutMilliseconds);
                         if (result == TxDataResult.Success)
                         {
                             Status = Resources.SetSiteConfigurationChecksum;

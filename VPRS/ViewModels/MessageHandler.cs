@@ -18,7 +18,7 @@ namespace VPRS.ViewModels
         {
             this.main = main;
             Messenger.Default.Register<ShowWarningParam>(this, param => MessageBox.Show(param.Message, Resources.Warning, MessageBoxButton.OK, MessageBoxImage.Warning));
-            Messenger.Default.Register<YesNoQueryMessageParam>(this, param => param.OnYeNoQuery?.Invoke(AskYesNo(param.Question)));
+            Messenger.Default.Register<YesNoQueryMessageParam>(this, param => param.OnYesNoQuery?.Invoke(AskYesNo(param.Question)));
             Messenger.Default.Register<CheckConfigurationNotModifiedMessageParam>(this, CheckConfigurationNotModified);
             Messenger.Default.Register<FileBrowseMessageParam>(this, BrowseForFile);
         }

@@ -370,7 +370,7 @@ namespace IndoorPositioningSystem
 		public bool IsValid(out string error)
 		{
 			bool result = true;
-			StringBuilder error2 = new();
+			StringBuilder errors = new();
 			// Rovers and beacons share one identifier space, so a beacon reusing a rover's
 			// identifier is reported as a duplicate.
 			List<uint> identifiers = new(rovers.Count + beacons.Count);
@@ -386,7 +386,7 @@ namespace IndoorPositioningSystem
 					if (!badList.Contains(r.Identifier))
 					{
 						badList.Add(r.Identifier);
-						error2.AppendLine(string.Format(Resources.IdentifierUsedByMultipleUnits, r.Identifier));
+						errors.AppendLine(string.Format(Resources.IdentifierUsedByMultipleUnits, r.Identifier));
 					}
 				}
 				else
@@ -395,7 +395,7 @@ namespace IndoorPositioningSystem
 				if (Variant == VariantType.Vprs && r.BeaconToRangeTo is null)
 				{
 					result = false;
-					error2.AppendLine(string.Format(Resources.RoverDoesNotHaveBeaconToRangeTo, r.Identifier));
+					errors.AppendLine(string.Format(Resources.RoverDoesNotHaveBeaconToRangeTo, r.Identifier));
 				}
 			}
 
@@ -410,7 +410,7 @@ namespace IndoorPositioningSystem
 						if (!badList.Contains(b.Identifier))
 						{
 							badList.Add(b.Identifier);
-							error2.AppendLine(string.Format(Resources.IdentifierUsedByMultipleUnits, b.Identifier));
+							errors.AppendLine(string.Format(Resources.IdentifierUsedByMultipleUnits, b.Identifier));
 						}
 					}
 					else
@@ -418,7 +418,7 @@ namespace IndoorPositioningSystem
 				}
 			}
 
-			error = error2.ToString();
+			error = errors.ToString();
 			return result;
 		}
 
@@ -429,18 +429,13 @@ namespace IndoorPositioningSystem
 			if (!Rovers.Contains(rover))
 				throw new ArgumentException("RoverAsByteArray - Rovers collection does not contain specified rover.");
 
-			// Rover's Id
-			byte result1 = rover.FriendlyIdentifier;
-			// Start time slot
-			byte result2 = TimeSlots.GetStartSlot(this, rover, vipsMode);
-			// End time slot
-			byte result3 = TimeSlots.GetEndSlot(this, rover, vipsMode);
-			// Total number of time slots
-			byte result4 = TimeSlots.GetTotalNumberOfTimeSlots(this, rover, vipsMode);
+			byte startSlot = TimeSlots.GetStartSlot(this, rover, vipsMode);
+			byte endSlot = TimeSlots.GetEndSlot(this, rover, vipsMode);
+			byte totalNumberOfTimeSlots = TimeSlots.GetTotalNumberOfTimeSlots(this, rover, vipsMode);
 			// Byte layout: rover FriendlyIdentifier + 249 (wraps past 255, so 7 gives 0), total
 			// slots, start slot, end slot, then the ranging beacon's FriendlyIdentifier for VPRS
 			// or 0x00 otherwise. The first five bytes are built in this fixed order.
-			List<byte> result = new() { (byte)(rover.FriendlyIdentifier + 249), result4, result2, result3, Variant == VariantType.Vprs ? rover.BeaconToRangeTo.FriendlyIdentifier : (byte)0x00 };
+			List<byte> result = new() { (byte)(rover.FriendlyIdentifier + 249), totalNumberOfTimeSlots, startSlot, endSlot, Variant == VariantType.Vprs ? rover.BeaconToRangeTo.FriendlyIdentifier : (byte)0x00 };
 			if (protocolVersion > 0)
 				result.Append(Variant == VariantType.Vprs ? Convert.ToSingle(rover.DelayMetres) : 0);
 			result.Append((byte)Variant);
@@ -773,17 +768,17 @@ namespace IndoorPositioningSystem
 			internal static bool IsValid(SystemSettings systemSettings, OutputRate outputRateHz, out string error)
 			{
 				bool result = true;
-				StringBuilder error2 = new();
+				StringBuilder errors = new();
 				byte totalNumberOfTimeSlots = GetTotalNumberOfTimeSlots(outputRateHz);
 
 				if (totalNumberOfTimeSlots < 1 || totalNumberOfTimeSlots > 32)
-					error2.AppendLine("Total number of timeslots must be between 1 and 32.");
+					errors.AppendLine("Total number of timeslots must be between 1 and 32.");
 
 				if (systemSettings.Rovers.Count < 1)
-					error2.AppendLine("There must be at least one Rover defined.");
+					errors.AppendLine("There must be at least one Rover defined.");
 
 				if (systemSettings.Rovers.Count < systemSettings.Beacons.Count)
-					error2.AppendLine("Number of Beacons excceds number of Rovers.");
+					errors.AppendLine("Number of Beacons excceds number of Rovers.");
 
 				byte startTimeSlot;
 				byte endTimeSlot;
@@ -798,17 +793,17 @@ namespace IndoorPositioningSystem
 					// With more than one system, start slots must be at least 1, because slot 0 is
 					// used only by a lone system.
 					if (startTimeSlot < (systemSettings.Rovers.Count == 1 ? 0 : 1) || startTimeSlot > totalNumberOfTimeSlots)
-						error2.AppendLine($"System {i + 1} : Start slot ({startTimeSlot}) must be between 1 and total number of time slots ({totalNumberOfTimeSlots})");
+						errors.AppendLine($"System {i + 1} : Start slot ({startTimeSlot}) must be between 1 and total number of time slots ({totalNumberOfTimeSlots})");
 
 					if (endTimeSlot < 1 || endTimeSlot > totalNumberOfTimeSlots)
-						error2.AppendLine($"System {i + 1} : End slot ({endTimeSlot}) must be between 1 and total number of time slots ({totalNumberOfTimeSlots})");
+						errors.AppendLine($"System {i + 1} : End slot ({endTimeSlot}) must be between 1 and total number of time slots ({totalNumberOfTimeSlots})");
 
 					if (!(endTimeSlot > startTimeSlot))
-						error2.AppendLine($"System {i + 1} : End slot ({endTimeSlot}) must be greater than start slot ({startTimeSlot}).");
+						errors.AppendLine($"System {i + 1} : End slot ({endTimeSlot}) must be greater than start slot ({startTimeSlot}).");
 				}
 
-				error = error2.ToString();
-				result = error2.Length == 0;
+				error = errors.ToString();
+				result = errors.Length == 0;
 				return result;
 			}
 		}
