@@ -107,7 +107,7 @@ namespace IndoorPositioningSystem
         private uint ActualIdentifier
         {
             // Bit 31 marks an extended identifier on the wire; Identifier itself never holds it.
-            get => (IsExtended == true) ? identifier | 0x80000000 : identifier;
+            get => IsExtended ? identifier | 0x80000000 : identifier;
             set
             {
                 // The extended flag is taken from bit 31 before the low 31 bits are stored as
@@ -132,20 +132,20 @@ namespace IndoorPositioningSystem
             if (data.Length == AsByteArray.Length)
             {
                 int index = 0;
-                ActualIdentifier = ((((uint)data[index++]) | ((uint)((uint)data[index++] << 8)) | ((uint)((uint)data[index++] << 16)) | ((uint)data[index++] << 24)));
-                // An unknown bit rate byte falls back to 2, which is FiveHundred.
-                BitRate = (BitRateKBitsSec)(Enum.IsDefined(typeof(BitRateKBitsSec), data[index]) ? data[index] : 2);
+                ActualIdentifier = data[index++] | (uint)data[index++] << 8 | (uint)data[index++] << 16 | (uint)data[index++] << 24;
+                // An unknown bit rate byte falls back to FiveHundred.
+                BitRate = (BitRateKBitsSec)(Enum.IsDefined(typeof(BitRateKBitsSec), data[index]) ? data[index] : (byte)BitRateKBitsSec.FiveHundred);
                 ++index;
-                // An unknown format byte falls back to 2, which is RangeIdentifiersAndStatus.
-                Format = (CanDataFormat)(Enum.IsDefined(typeof(CanDataFormat), data[index]) ? data[index] : 2);
+                // An unknown format byte falls back to RangeIdentifiersAndStatus.
+                Format = (CanDataFormat)(Enum.IsDefined(typeof(CanDataFormat), data[index]) ? data[index] : (byte)CanDataFormat.RangeIdentifiersAndStatus);
                 // Range is not in the Vips list of formats, so it is mapped to VipsRange.
                 if ((Variant == VariantType.Vips) && (Format == CanDataFormat.Range))
                 {
                     Format = CanDataFormat.VipsRange;
                 }
                 ++index;
-                // An unknown termination byte falls back to 1, which is Disable.
-                Termination = (CanTermination)(Enum.IsDefined(typeof(CanTermination), data[index]) ? data[index] : 1);
+                // An unknown termination byte falls back to Disable.
+                Termination = (CanTermination)(Enum.IsDefined(typeof(CanTermination), data[index]) ? data[index] : (byte)CanTermination.Disable);
                 ++index;
             }
         }

@@ -224,7 +224,7 @@ namespace IndoorPositioningSystem
       // Bytes 4..7 hold a little-endian length; 8 is added for the two command characters, two
       // spaces and the four length bytes. Example: bytes 4..7 = 02 00 00 00 gives 10, an empty
       // payload plus its 2-byte checksum.
-      return crcString.Count >= MinimumResponseLength ? (int?)(8 + (crcString[7] << 24) + (crcString[6] << 16) + (crcString[5] << 8) + crcString[4]) : null;
+      return crcString.Count >= MinimumResponseLength ? 8 + (crcString[7] << 24) + (crcString[6] << 16) + (crcString[5] << 8) + crcString[4] : null;
     }
 
     internal bool OpenPort(string portName = null)

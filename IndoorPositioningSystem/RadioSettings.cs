@@ -22,14 +22,14 @@ namespace IndoorPositioningSystem
 
         private int sensitivityTuning = 1;
 
-        private uint channelNumber = 4u;
+        private uint channelNumber = (uint)ChannelNumberType.Four;
 
         private bool hasChanged = false;
-        private short leadingEdgeTimeThreshold = 740;
+        private short leadingEdgeTimeThreshold = (short)LeadingEdgeTime.Normal;
 
         private double powerLevel = 18.5;
 
-        private uint preambleNumber = 18u;
+        private uint preambleNumber = (uint)PreambleNumberType.Eighteen;
 
         private PrfType prf = PrfType.SixtyFour;
 
@@ -57,10 +57,10 @@ namespace IndoorPositioningSystem
             set
             {
                 // Without custom configuration, a channel not defined in ChannelNumberType falls
-                // back to 4 instead of being stored.
+                // back to channel 4 instead of being stored.
                 if (!AllowCustomConfiguration && !Enum.IsDefined(typeof(ChannelNumberType), value))
                 {
-                    value = 4u;
+                    value = (uint)ChannelNumberType.Four;
                 }
                 SetProperty(ref channelNumber, value, ref hasChanged);
                 RaisePropertyChanged(nameof(PowerLevelMaximum));
@@ -78,7 +78,7 @@ namespace IndoorPositioningSystem
             {
                 // A stored custom channel outside the enum shows as channel 4 in the UI, while
                 // ChannelNumber keeps the real value.
-                return (ChannelNumberType)(Enum.IsDefined(typeof(ChannelNumberType), channelNumber) ? channelNumber : 4u);
+                return Enum.IsDefined(typeof(ChannelNumberType), channelNumber) ? (ChannelNumberType)channelNumber : ChannelNumberType.Four;
             }
             set
             {
@@ -117,9 +117,9 @@ namespace IndoorPositioningSystem
         {
             get
             {
-                // A threshold not defined in LeadingEdgeTime shows as 740 in the UI, while the
+                // A threshold not defined in LeadingEdgeTime shows as Normal in the UI, while the
                 // stored value is left as it is.
-                return (LeadingEdgeTime)(Enum.IsDefined(typeof(LeadingEdgeTime), leadingEdgeTimeThreshold) ? leadingEdgeTimeThreshold : (short)740);
+                return Enum.IsDefined(typeof(LeadingEdgeTime), leadingEdgeTimeThreshold) ? (LeadingEdgeTime)leadingEdgeTimeThreshold : LeadingEdgeTime.Normal;
             }
             set
             {
@@ -151,7 +151,7 @@ namespace IndoorPositioningSystem
         /// <summary>
         /// Channel 4 allows up to 18.5. Every other channel allows up to 8.
         /// </summary>
-        public double PowerLevelDefaultMaximum { get { return ChannelNumber == 4 ? 18.5 : 8; } }
+        public double PowerLevelDefaultMaximum { get { return ChannelNumber == (uint)ChannelNumberType.Four ? 18.5 : 8; } }
 
         [DataMember]
         public uint PreambleNumber
@@ -166,7 +166,7 @@ namespace IndoorPositioningSystem
                 // back to 18.
                 if (!AllowCustomConfiguration && !Enum.IsDefined(typeof(PreambleNumberType), value))
                 {
-                    value = 18u;
+                    value = (uint)PreambleNumberType.Eighteen;
                 }
                 SetProperty(ref preambleNumber, value, ref hasChanged);
             }
@@ -176,7 +176,7 @@ namespace IndoorPositioningSystem
         {
             get
             {
-                return (PreambleNumberType)(Enum.IsDefined(typeof(PreambleNumberType), preambleNumber) ? preambleNumber : 18u);
+                return Enum.IsDefined(typeof(PreambleNumberType), preambleNumber) ? (PreambleNumberType)preambleNumber : PreambleNumberType.Eighteen;
             }
             set
             {
@@ -214,7 +214,7 @@ namespace IndoorPositioningSystem
                     if (RegisterSettings.Register2EDefaults.ContainsKey(value))
                     {
                         // Send the defaults down
-                        Messenger.Default.Send((RegisterSettings.Register2EDefaults[value].Select<(string, string, string, string), RegisterSettings>(ds => ToRegisterSettings(ds)).ToList()));
+                        Messenger.Default.Send(RegisterSettings.Register2EDefaults[value].Select(ds => ToRegisterSettings(ds)).ToList());
                     }
                     RaisePropertyChanged(nameof(SensitivityTuningEnabled));
                 }

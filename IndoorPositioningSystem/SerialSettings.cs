@@ -32,7 +32,6 @@ namespace IndoorPositioningSystem
         }
       }
       AvailableDataFormats = new ReadOnlyCollection<SerialDataFormat>(availableDataFormats);
-      availableDataFormats = null;
     }
 
     private SerialDataFormat format;

@@ -318,7 +318,7 @@ namespace IndoorPositioningSystem
                 .Append(Convert.ToSingle(this.AltitudeMetres))                            //// Altitude
                 .Append(Convert.ToSingle(this.RotationAngleRadians))                      //// Rotation
                 .Append(this.IsOutdoorIndoor ? (byte)0 : (byte)1)                         //// Outdoor mode
-                .Append((byte)this.Configuration == 0 ? (byte)0 : (byte)1)                //// Configuration type ==> StandAlone will be 0 // Integrated will be 1
+                .Append(this.Configuration == ConfigurationType.StandAlone ? (byte)0 : (byte)1)                //// Configuration type ==> StandAlone will be 0 // Integrated will be 1
                 .Append(this.CreationDateTime)                                            //// Time of creation - yyyy, mm, dd, hh, mm, ss
                 .Append(this.NumberOfBeacons)                                             //// Number of beacons
                 .ToArray();
@@ -787,7 +787,7 @@ namespace IndoorPositioningSystem
                 // three.
                 if (this.SystemConfiguration.Mode == ModeType.Auto)
                 {
-                    if (this.SystemConfiguration.Rovers?.Count > 3)
+                    if (this.SystemConfiguration.Rovers?.Count > SystemSettings.MaximumNumberOfRoversAllowedVipsHighAccuracy)
                     {
                         return ModeType.HighDynamics;
                     }
@@ -858,7 +858,7 @@ namespace IndoorPositioningSystem
             {
                 // Any failure, including a missing file or bad JSON, is written to the console and
                 // null is returned, so callers must check for null.
-                result = (Site)JsonConvert.DeserializeObject(File.ReadAllText(filename), typeof(Site));
+                result = JsonConvert.DeserializeObject<Site>(File.ReadAllText(filename));
                 result.FileName = filename;
                 // The loaded table is copied before the flags are cleared, so the site reports no
                 // change until the table differs from this copy.
@@ -1406,7 +1406,7 @@ namespace IndoorPositioningSystem
         {
             get
             {
-                List<byte> result = new List<byte>((int)this.TotalRovers);
+                List<byte> result = new List<byte>(this.TotalRovers);
 
                 // Gives 1 to TotalRovers, or an empty list when TotalRovers is 0.
                 for (int i = 0; i < this.TotalRovers; i++)
@@ -1716,7 +1716,7 @@ namespace IndoorPositioningSystem
                         if (commandResult == TxDataResult.Success)
                         {
                             updateStatus?.Invoke(statusPrefix + Resources.SetBeaconMapping);
-                            commandResult = comPort.SetBeaconMapping(site.BeaconMapping, out configurationMessage, (byte)50, timeoutMilliseconds);
+                            commandResult = comPort.SetBeaconMapping(site.BeaconMapping, out configurationMessage, 50, timeoutMilliseconds);
 
                             if (commandResult == TxDataResult.Success)
                             {
@@ -1905,7 +1905,7 @@ namespace IndoorPositioningSystem
             .AppendLine(fileName)                    
             .Append(string.IsNullOrWhiteSpace(summary) ? Resources.Success : Resources.Fail)
             .Append(connectedUnitType == ConnectedUnitType.None ? "" : $" : {Racelogic.Core.Extensions.LocalisedString(connectedUnitType, false)} {unitIdentifier}")
-            .AppendLine(!(firmwareVersion == null) && firmwareVersion.CompareTo(new Version()) != 0 ? $", v{firmwareVersion}" : "")
+            .AppendLine(firmwareVersion != null && firmwareVersion.CompareTo(new Version()) != 0 ? $", v{firmwareVersion}" : "")
             .AppendLine(string.IsNullOrWhiteSpace(summary) ? "" : summary).ToString();
     }
 }

@@ -128,14 +128,14 @@ namespace IndoorPositioningSystem
 			get => outputRateHz;
 			set
 			{
-				// For VIPS the new rate is broadcast; for VPRS a rate casting to 20 or less forces
-				// block beacon detection on.
+				// For VIPS the new rate is broadcast; for VPRS a rate of 20 Hz or less forces block
+				// beacon detection on.
 				SetProperty(ref outputRateHz, value, ref hasChanged);
 				if (Variant == VariantType.Vips)
 				{
 					Messenger.Default.Send(outputRateHz);
 				}
-				else if ((byte)outputRateHz <= 20)
+				else if (outputRateHz <= OutputRate.TwentyHz)
 				{
 					IsBlockBeaconDetectionEnabled = true;
 				}
@@ -193,7 +193,7 @@ namespace IndoorPositioningSystem
 			{
 				var availableModes = new List<ModeType>(3) { ModeType.HighAccuracy, ModeType.HighDynamics };
 				// Auto is offered only while there are at most three rovers.
-				if (TotalNumberOfSystems <= 3)
+				if (TotalNumberOfSystems <= MaximumNumberOfRoversAllowedVipsHighAccuracy)
 					availableModes.Insert(0, ModeType.Auto);
 
 				return new ReadOnlyCollection<ModeType>(availableModes);
@@ -328,12 +328,11 @@ namespace IndoorPositioningSystem
 		/// <returns>IVipsUnit</returns>
 		public IVipsUnit GetIVipsUnitFromBluetoothDeviceName(string deviceName)
 		{
-			IVipsUnit unit = null;
 			// Rovers are searched before beacons, so a name matching both resolves to the rover.
-			unit = Site.GetIVipsUnitFromBluetoothDeviceName(deviceName, Rovers.Select(rover => rover));
+			IVipsUnit unit = Site.GetIVipsUnitFromBluetoothDeviceName(deviceName, Rovers);
 
 			if (unit == null)
-				unit = Site.GetIVipsUnitFromBluetoothDeviceName(deviceName, Beacons.Select(beacon => beacon));
+				unit = Site.GetIVipsUnitFromBluetoothDeviceName(deviceName, Beacons);
 
 			return unit;
 		}

@@ -98,9 +98,7 @@ namespace IndoorPositioningSystem
                     if (device.Item2)
                     {
                         // On failure the second value is kept as the error message for that unit.
-                        ValueTuple<bool, string> result = GetBluetoothDeviceAsComPort(device.Item1.BluetoothInformation, VipsPin, onStatusUpdate);
-                        bool foundCom = result.Item1;
-                        string com = result.Item2;
+                        var (foundCom, com) = GetBluetoothDeviceAsComPort(device.Item1.BluetoothInformation, VipsPin, onStatusUpdate);
                         if (foundCom)
                         {
                             unitsToUpdate.Add(new ValueTuple<IVipsUnit, string>(device.Item1, com));
@@ -128,13 +126,13 @@ namespace IndoorPositioningSystem
         /// </summary>
         public async Task<bool> PairDeviceAsync(BluetoothDeviceInfo deviceInfo, Action<string> onStatusUpdate)
         {
-            return await Task<bool>.Run(() => PairDevice(deviceInfo, onStatusUpdate));
+            return await Task.Run(() => PairDevice(deviceInfo, onStatusUpdate));
         }
 
         /// <summary>
         /// Returns whether the device paired successfully
         /// </summary>
-        public new bool PairDevice(BluetoothDeviceInfo deviceInfo, Action<string> onStatusUpdate)
+        public bool PairDevice(BluetoothDeviceInfo deviceInfo, Action<string> onStatusUpdate)
         {
             return base.PairDevice(deviceInfo, VipsPin, onStatusUpdate);
         }

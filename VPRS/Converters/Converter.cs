@@ -17,11 +17,7 @@ namespace VPRS.Converters
                 // With no filename the application exists but its resources stay empty.
                 if (!string.IsNullOrEmpty(filename))
                 {
-                    ResourceDictionary dictionary;
-                    dictionary =
-                        (ResourceDictionary)
-                        Application.LoadComponent(new Uri($"Dictionaries\\{filename}", UriKind.Relative));
-                    Application.Current.Resources = dictionary;
+                    Application.Current.Resources = (ResourceDictionary)Application.LoadComponent(new Uri($"Dictionaries\\{filename}", UriKind.Relative));
                 }
             }
         }

@@ -48,24 +48,24 @@ namespace VPRS.ViewModels
             serial = new SerialSettings(Variant);
             ClearHasChanged();
 
-            AddBeacon = new Racelogic.Core.Win.RacelogicCommand(
+            AddBeacon = new RacelogicCommand(
                 systemSettings.ExecuteAddBeacon,
                 systemSettings.CanAddBeacon);
 
-            AddRover = new Racelogic.Core.Win.RacelogicCommand(
+            AddRover = new RacelogicCommand(
                 systemSettings.ExecuteAddRover,
                 systemSettings.CanAddRover);
 
-            RemoveBeacon = new Racelogic.Core.Win.RacelogicCommand(
+            RemoveBeacon = new RacelogicCommand(
                 systemSettings.ExecuteRemoveBeacon,
                 systemSettings.CanRemoveBeacon);
 
-            RemoveRover = new Racelogic.Core.Win.RacelogicCommand(
+            RemoveRover = new RacelogicCommand(
                 systemSettings.ExecuteRemoveRover,
                 systemSettings.CanRemoveRover);
 
             // This registration stays in place until Dispose unregisters it.
-            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<List<RegisterSettings>>(this, OnRegisterSettingsChanged);
+            Messenger.Default.Register<List<RegisterSettings>>(this, OnRegisterSettingsChanged);
 
             Initialise();
         }
@@ -206,7 +206,7 @@ namespace VPRS.ViewModels
                 if( connectedUnit != value )
                 {
                     connectedUnit = value;
-                    connectedUnitFirmwareVersion = null; ;
+                    connectedUnitFirmwareVersion = null;
                     RaisePropertyChanged( "ConnectedUnit" );
                 }
             }
@@ -305,7 +305,7 @@ namespace VPRS.ViewModels
             {
                 // An unreadable file, invalid JSON, or a file whose content deserialises to null
                 // ends in the catch block, which shows the error, and the method returns null.
-                data = (ConfigurationSettings)JsonConvert.DeserializeObject(File.ReadAllText(filename), typeof(ConfigurationSettings));
+                data = JsonConvert.DeserializeObject<ConfigurationSettings>(File.ReadAllText(filename));
                 data.fileName = filename;
                 // Sets the baselines and clears the flags, so a freshly loaded file reports no
                 // unsaved changes.
@@ -456,7 +456,7 @@ namespace VPRS.ViewModels
             // first.
             if (!IsDisposed)
             {
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister<List<RegisterSettings>>(this, OnRegisterSettingsChanged);
+                Messenger.Default.Unregister<List<RegisterSettings>>(this, OnRegisterSettingsChanged);
                 IsDisposed = true;
             }
         }

@@ -53,11 +53,9 @@ namespace VPRS.ViewModels
             this.UploadSettings = new RacelogicCommand(ExecuteUploadSettings, CanUploadSettings);
             this.DownloadSettings = new RacelogicCommand(ExecuteDownloadSettings, CanDownloadSettings);
 
-            
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<ConfigurationSettings>(this, ConfigurationUpdated);
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<CanSaveSiteMessageParam>(this, CanSave);
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<SaveSiteMessageParam>(this, Save);
-            
+            Messenger.Default.Register<ConfigurationSettings>(this, ConfigurationUpdated);
+            Messenger.Default.Register<CanSaveSiteMessageParam>(this, CanSave);
+            Messenger.Default.Register<SaveSiteMessageParam>(this, Save);
 
             this.LiveData = new LiveViewModel();
             this.ComPort = new Comms(this.LiveData.LiveDataParser);
@@ -142,12 +140,12 @@ namespace VPRS.ViewModels
                     {
                         // Unit detection talks to the serial port, so it runs off the UI thread.
                         // Only the disconnect and command requery go back through the dispatcher.
-                        System.Threading.Tasks.Task.Factory.StartNew(() =>
+                        Task.Factory.StartNew(() =>
                         {
                             this.IsBusy = true;
                             var connectedUnit = ConnectedUnitType.None;
                             bool parseLiveData = false;
-                            System.Version fwVersion = null;
+                            Version fwVersion = null;
                             if (this.OpenComPort())
                             {
                                 connectedUnit = this.GetConnectedUnitType(out fwVersion);
@@ -273,13 +271,11 @@ namespace VPRS.ViewModels
         /// </summary>
         private bool CanSetView(object param)
         {
-            bool result = true;
-            if (param is MainViewType)
+            if (param is MainViewType requestedView)
             {
-                MainViewType requestedView = (MainViewType)param;
                 return (requestedView != MainViewType.Configuration) || (this.Configuration != null);
             }
-            return result;
+            return true;
         }
 
         private bool CanUploadSettings(object param)
